@@ -51,7 +51,7 @@ namespace Brimerel.Agent.Service.Util
             System.Console.WriteLine("HANGFIRE" + msg);
         }
 
-        public void Error(string msg, Exception ex)
+        public void Error(string msg, Exception ex = null)
         {
             Log.Error(ex, msg);
         }

@@ -65,7 +65,7 @@ namespace Brimerel.Agent.Service.Logic
                     return (SysadexInstrumentPlatform platform) => context.ResolveKeyed<ILinkUserManagerWebInternal>(platform);
                 });
 
-            builder.RegisterType<RegisterInstrumentManagerWebLegacy>()
+            builder.RegisterType<RegisterInstrumentManager.RegisterInstrumentManagerWebLegacy>()
                 .Keyed<IRegisterInstrumentManagerWebInternal>(SysadexInstrumentPlatform.Legacy)
                 .SingleInstance();
 

@@ -40,7 +40,7 @@ namespace Brimerel.Agent.Service.NetworkStatus
             }
             catch (Exception ex)
             {
-                ProgressNotifier.Instance.RaiseNotifyError("Agent", ex, source: nameof(HandleNetworkUpOrDown));
+                ProgressNotifier.Instance.RaiseNotifyError("Agent", ex, caller: nameof(HandleNetworkUpOrDown));
             }
         }
     }

@@ -13,7 +13,7 @@ namespace Brimerel.Agent.Service.Util
         /// </summary>
         /// <param name="paramString">The parameter string.</param>
         /// <returns></returns>
-        public static string ConvertFromBase64(string paramString)
+        public static string ConvertFromBase64(this string paramString)
         {
             try
             {

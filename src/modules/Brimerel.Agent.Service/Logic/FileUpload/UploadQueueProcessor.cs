@@ -66,7 +66,8 @@ namespace Brimerel.Agent.Service.Logic.FileUpload
             IFileUploadFactory fileUploadFactory,
             IFileManager fileManager,
             IGwClientFactory gwClientFactory,
-            IAdaptGwClient adaptGwClient)
+            IAdaptGwClient adaptGwClient,
+            IServiceBundleHistoryManager serviceBundleHistoryManager)
         {
             this._localAgentDb = localAgentDb;
             this._cloudUploadValidator = cloudUploadValidator;
@@ -77,6 +78,7 @@ namespace Brimerel.Agent.Service.Logic.FileUpload
             this._fileUploadFactory = fileUploadFactory;
             this._gwClientFactory = gwClientFactory;
             this._adaptGwClient = adaptGwClient;
+            this._serviceBundleHistoryManager = serviceBundleHistoryManager;
         }
 
         #endregion Constructors 
