@@ -53,27 +53,27 @@ namespace Brimerel.Agent.Service.Logic
             builder.RegisterType<CloudUploaderInstanceFactory>().As<ICloudUploaderInstanceFactory>().SingleInstance();
 
             builder.RegisterType<LinkUserManager.LinkUserManagerWebLegacy>()
-                .Keyed<ILinkUserManagerWebInternal>(SysadexInstrumentPlatform.Legacy)
+                .Keyed<ILinkUserManagerWebInternal>(FeatureToggle.TfcPlatform)
                 .SingleInstance();
 
             builder.RegisterType<LinkUserManager>().As<ILinkUserManager>().SingleInstance();
 
-            builder.Register<Func<SysadexInstrumentPlatform, ILinkUserManagerWebInternal>>(
+            builder.Register<Func<TfcInstrumentPlatform, ILinkUserManagerWebInternal>>(
                 c =>
                 {
                     var context = c.Resolve<IComponentContext>();
-                    return (SysadexInstrumentPlatform platform) => context.ResolveKeyed<ILinkUserManagerWebInternal>(platform);
+                    return (TfcInstrumentPlatform platform) => context.ResolveKeyed<ILinkUserManagerWebInternal>(platform);
                 });
 
             builder.RegisterType<RegisterInstrumentManager.RegisterInstrumentManagerWebLegacy>()
-                .Keyed<IRegisterInstrumentManagerWebInternal>(SysadexInstrumentPlatform.Legacy)
+                .Keyed<IRegisterInstrumentManagerWebInternal>(FeatureToggle.TfcPlatform)
                 .SingleInstance();
 
-            builder.Register<Func<SysadexInstrumentPlatform, IRegisterInstrumentManagerWebInternal>>(
+            builder.Register<Func<TfcInstrumentPlatform, IRegisterInstrumentManagerWebInternal>>(
                 c =>
                 {
                     var context = c.Resolve<IComponentContext>();
-                    return (SysadexInstrumentPlatform platform) => context.ResolveKeyed<IRegisterInstrumentManagerWebInternal>(platform);
+                    return (TfcInstrumentPlatform platform) => context.ResolveKeyed<IRegisterInstrumentManagerWebInternal>(platform);
                 });
 
             builder.RegisterType<RegisterInstrumentManager>().As<IRegisterInstrumentManager>().As<IStartable>().SingleInstance();
