@@ -7,6 +7,7 @@ using Brimerel.Agent.InstrumentConfigReporter.FoundationManager;
 using Brimerel.Agent.Service.Contracts;
 using Brimerel.Agent.Service.Contracts.ConfiguredInstruments;
 using Brimerel.Agent.Service.Contracts.InstrumentConfigReporter;
+using Brimerel.Agent.Service.Contracts.SqLite;
 using Brimerel.Agent.Service.Model.Util;
 
 namespace Agent.InstrumentConfigReporter
@@ -47,6 +48,7 @@ namespace Agent.InstrumentConfigReporter
             builder.RegisterType<ChromeleonAccessorSignature>().As<IChromeleonAccessorSignature>().SingleInstance();
             builder.RegisterType<FoundationUpdateInstrumetStatusOnCloud>().As<IFoundationUpdateInstrumetStatusOnCloud>().SingleInstance();
             builder.RegisterType<ValidateInstrumentSerialNumberManager>().As<IValidateInstrumentSerialNumberManager>().SingleInstance();
+            builder.RegisterType<Brimerel.Agent.InstrumentConfigReporter.Dal.SqLite.SignatureDb>().As<ISignatureDb>().SingleInstance();
         }
     }
 }

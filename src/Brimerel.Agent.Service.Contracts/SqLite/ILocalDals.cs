@@ -25,6 +25,8 @@ namespace Brimerel.Agent.Service.Contracts.SqLite
         void Delete();
         /// <summary>Deletes the legacy ("icon") registration kept in slot 2.</summary>
         void DeleteInstrumentRegistration2();
+        /// <summary>The legacy ("icon") registration kept in slot 2, or null.</summary>
+        LocalInstrumentRegistration GetInstrumentRegistration2();
         void UpdateInstrumentName(string instName);
     }
 

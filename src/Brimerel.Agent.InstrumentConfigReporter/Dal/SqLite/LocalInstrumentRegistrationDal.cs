@@ -25,6 +25,16 @@ namespace Brimerel.Agent.InstrumentConfigReporter.Dal.SqLite
 
         public LocalInstrumentRegistration Get()
         {
+            return Get(CurrentSlot);
+        }
+
+        public LocalInstrumentRegistration GetInstrumentRegistration2()
+        {
+            return Get(LegacySlot);
+        }
+
+        private LocalInstrumentRegistration Get(int slot)
+        {
             return Query("SELECT * FROM InstrumentRegistration WHERE Slot = @s", r => new LocalInstrumentRegistration
             {
                 DeviceId = Str(r, "DeviceId"),
@@ -35,7 +45,7 @@ namespace Brimerel.Agent.InstrumentConfigReporter.Dal.SqLite
                 Cert = Str(r, "Cert"),
                 PrivKeyUnencrypted = SecretProtector.Decrypt(Str(r, "PrivKey")),
                 PubKey = Str(r, "PubKey")
-            }, ("@s", CurrentSlot)).FirstOrDefault();
+            }, ("@s", slot)).FirstOrDefault();
         }
 
         public void EncryptAndInsert(LocalInstrumentRegistration reg)

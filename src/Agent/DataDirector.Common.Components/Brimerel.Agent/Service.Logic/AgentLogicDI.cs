@@ -76,6 +76,7 @@ namespace Brimerel.Agent.Service.Logic
                     return (TfcInstrumentPlatform platform) => context.ResolveKeyed<IRegisterInstrumentManagerWebInternal>(platform);
                 });
 
+            builder.RegisterType<AgentMigrateTokenUtil>().As<IAgentMigrateTokenUtil>().SingleInstance();
             builder.RegisterType<RegisterInstrumentManager>().As<IRegisterInstrumentManager>().As<IStartable>().SingleInstance();
             builder.RegisterType<AgentServiceStateManager>().As<IAgentServiceStateManager>().SingleInstance();
             builder.RegisterType<AgentServiceUpgradeManager>().As<IAgentServiceUpgradeManager>().SingleInstance();
