@@ -12,6 +12,7 @@ using Brimerel.Agent.Service.Contracts.DeviceConnect;
 using Brimerel.Agent.Service.Contracts.Logic;
 using Brimerel.Agent.Service.Contracts.SqLite;
 using Brimerel.Agent.Service.Logic;
+using Brimerel.Agent.Service.Logic.FileUpload;
 using Brimerel.Agent.Service.Logic.NAA;
 using Brimerel.Agent.Service.Model.Comms.Acq;
 using Brimerel.Agent.Service.Model.Comms.Ast;
@@ -25,6 +26,7 @@ using Brimerel.Agent.ServiceBundle;
 using Brimerel.ICSCommon.Model.Basic;
 using Brimerel.ICSCommon.Model.Inst;
 using Brimerel.AgentApiClient;
+using brimerel.Agent.Service.AgentUpdater;
 // ReSharper disable All
 
 namespace Brimerel.Agent.Service.Startup
@@ -118,6 +120,7 @@ namespace Brimerel.Agent.Service.Startup
 	                $"STARTUP STEP Load tokens and settings, elapsed: {el}ms, TfcEnvironment:{AgentServiceConfiguration.TfcEnvironment}");
 	        });
 
+	        CloudUploaderInstance.Init();
 	        StartupHelper.SetDefaultCloudConnectionStatusValue();
 	        StartupHelper.SetDefaultSerialNumber();
             
@@ -170,6 +173,11 @@ namespace Brimerel.Agent.Service.Startup
             var adaptFactory = _scope.Resolve<IAdaptGwClient>();
             adaptFactory.Create();
             GwApiHandlerEx.Instance.Init(gwClient);
+
+            _scope.Resolve<ITNGConfigurationManager>().RegisterTngCommunicationManagerOnStartup();
+            _scope.Resolve<IRegistryWatcher>().InitializeInstalledSoftwareWatcher();
+            _scope.Resolve<ICheckForWixUpdatesTimer>().InitializeCheckForWixUpdate();
+            StartupHelper.CreateManifestOnStartup();
 
             _symptomCodeTimer = new Timer(SymptomCodeTimerCallback, null, 0, EVERY24HOURS);
             _fileExtensionTimer = new Timer(FileExtensionsTimerCallback, null, 0, EVERY24HOURS);
@@ -351,6 +359,7 @@ namespace Brimerel.Agent.Service.Startup
         {
             ProgressNotifier.Instance.RaiseNotifyServerForceDisconnect();
             Thread.Sleep(10000);
+            _agentWebHost?.Dispose();
             _scope?.Dispose();
             AgentDIBootstraper.DIContainer?.Dispose();
             _symptomCodeTimer?.Dispose();
