@@ -1,0 +1,133 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Net.Http;
+using System.Text;
+using System.Threading;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Brimerel.Agent.Service.Tests
+{
+    /// <summary>
+    /// Runs the agent as the README starts it (mono Brimerel.Agent.Service.exe), from a copy of the program in a folder
+    /// of its own, so its data, stand-in cloud and Mono registry start empty and survive a restart.
+    /// </summary>
+    public sealed class AgentProcess : IDisposable
+    {
+        public const string BaseUrl = "http://127.0.0.1:42830/";
+        private readonly StringBuilder _output = new StringBuilder();
+        private Process _process;
+
+        public AgentProcess()
+        {
+            Folder = Path.Combine(Path.GetTempPath(), "agent-test-" + Guid.NewGuid().ToString("N").Substring(0, 8));
+            Directory.CreateDirectory(Folder);
+            foreach (var file in Directory.GetFiles(AppDomain.CurrentDomain.BaseDirectory)
+                         .Where(f => f.EndsWith(".dll") || f.EndsWith(".exe") || f.EndsWith(".config")))
+            {
+                File.Copy(file, Path.Combine(Folder, Path.GetFileName(file)));
+            }
+            Http = new HttpClient { BaseAddress = new Uri(BaseUrl), Timeout = TimeSpan.FromSeconds(100) };
+        }
+
+        public string Folder { get; }
+
+        public HttpClient Http { get; }
+
+        public string CloudFolder => Path.Combine(Folder, "StandInCloud");
+
+        public string Output
+        {
+            get { lock (_output) { return _output.ToString(); } }
+        }
+
+        public int ExitCode => _process.ExitCode;
+
+        public void Start()
+        {
+            lock (_output) { _output.Clear(); }
+            var info = new ProcessStartInfo("mono", "--debug Brimerel.Agent.Service.exe")
+            {
+                WorkingDirectory = Folder,
+                UseShellExecute = false,
+                RedirectStandardOutput = true,
+                RedirectStandardError = true,
+                RedirectStandardInput = true
+            };
+            info.EnvironmentVariables["MONO_REGISTRY_PATH"] = Path.Combine(Folder, "registry");
+            _process = new Process { StartInfo = info };
+            _process.OutputDataReceived += (s, e) => { lock (_output) { _output.AppendLine(e.Data); } };
+            _process.ErrorDataReceived += (s, e) => { lock (_output) { _output.AppendLine(e.Data); } };
+            _process.Start();
+            _process.BeginOutputReadLine();
+            _process.BeginErrorReadLine();
+            WaitForOutput("Start-up complete", TimeSpan.FromSeconds(90));
+        }
+
+        public void WaitForOutput(string text, TimeSpan timeout)
+        {
+            var end = DateTime.UtcNow + timeout;
+            while (!Output.Contains(text))
+            {
+                Assert.True(DateTime.UtcNow < end && !_process.HasExited, $"'{text}' not seen. Output:\n{Output}");
+                Thread.Sleep(200);
+            }
+        }
+
+        /// <summary>Stops the agent through its own shutdown route and waits for the process to end.</summary>
+        public void Stop()
+        {
+            if (_process == null || _process.HasExited)
+            {
+                return;
+            }
+            Post("agent/general/shutdown");
+            Assert.True(_process.WaitForExit(90000), "The agent did not stop. Output:\n" + Output);
+        }
+
+        public HttpResponseMessage Send(HttpMethod method, string path, object body = null)
+        {
+            var request = new HttpRequestMessage(method, path)
+            {
+                Content = new StringContent(body == null ? "" : JsonConvert.SerializeObject(body), Encoding.UTF8, "application/json")
+            };
+            return Http.SendAsync(request).Result;
+        }
+
+        public HttpResponseMessage Post(string path, object body = null) => Send(HttpMethod.Post, path, body);
+
+        public JToken GetJson(string path) => Json(Send(HttpMethod.Get, path));
+
+        public JToken PostJson(string path, object body = null) => Json(Post(path, body));
+
+        public static JToken Json(HttpResponseMessage response)
+        {
+            var text = response.Content.ReadAsStringAsync().Result;
+            Assert.True(response.IsSuccessStatusCode, $"{response.StatusCode}: {text}");
+            return string.IsNullOrEmpty(text) ? null : JToken.Parse(text);
+        }
+
+        public static string Base64(string text) => Convert.ToBase64String(Encoding.UTF8.GetBytes(text));
+
+        public void Dispose()
+        {
+            try
+            {
+                Stop();
+            }
+            finally
+            {
+                if (_process != null && !_process.HasExited)
+                {
+                    _process.Kill();
+                }
+                Http.Dispose();
+            }
+        }
+    }
+}
