@@ -112,22 +112,33 @@ namespace Brimerel.Agent.Service.Tests
             return string.IsNullOrEmpty(text) ? null : JToken.Parse(text);
         }
 
+        /// <summary>
+        /// Registers the instrument as a user would: a mass spectrometer in the saved configuration, the account's
+        /// credentials checked, then registration; the stand-in cloud makes that account the admin.
+        /// </summary>
+        public void Register(string userName = "admin@example.com", string password = "admin-pass", string instrumentName = "Orbitrap Lab 1")
+        {
+            PostJson("agent/general/saveInstrumentConfig", new[] { new { InstrumentName = "Orbitrap Exploris 480", InstrumentType = "MS", SerialNumber = "SN12345", IsEditable = true } });
+            Assert.True((bool)PostJson("agent/register/validateusercredential", new { userName = Base64(userName), password = Base64(password) })["isSuccess"]);
+            var result = PostJson("agent/register/registerInstrument", new
+            {
+                cloudUserName = Base64(userName), cloudInstName = instrumentName, msSerialNumber = "SN12345",
+                agentEnv = "Not_Set", AutoUpgradeEnabled = true, ContactNumber = "+1 555 0100"
+            });
+            Assert.True((bool)result["isSuccess"], result.ToString());
+            WaitForOutput("Updated IsAlmanacEnabled", TimeSpan.FromSeconds(60));
+        }
+
         public static string Base64(string text) => Convert.ToBase64String(Encoding.UTF8.GetBytes(text));
 
         public void Dispose()
         {
-            try
+            if (_process != null && !_process.HasExited)
             {
-                Stop();
+                _process.Kill();
+                _process.WaitForExit();
             }
-            finally
-            {
-                if (_process != null && !_process.HasExited)
-                {
-                    _process.Kill();
-                }
-                Http.Dispose();
-            }
+            Http.Dispose();
         }
     }
 }
