@@ -130,7 +130,10 @@ namespace Microsoft.Owin.Hosting
                     {
                         if (passOnNoRoute && response.StatusCode == HttpStatusCode.NotFound
                             && request.Properties.ContainsKey(HttpPropertyKeys.NoRouteMatched))
+                        {
+                            request.Content = null; // the body stays unread and open for the next middleware
                             return false;
+                        }
                         await WriteResponseAsync(response, context.Response, request.Method == HttpMethod.Head).ConfigureAwait(false);
                         return true;
                     }
