@@ -241,8 +241,8 @@ namespace Brimerel.Agent.ServiceBundle
         }
 
         /// <summary>
-        /// Follows the upload queue so a finished bundle upload updates history, flags and logbook. Done when a bundle is
-        /// queued; call it at start (after the local database is open) to also follow uploads resumed after a restart.
+        /// Follows the upload queue so a finished bundle upload updates history (UpdateServiceBundleHistory, as the queue
+        /// itself does for a request it refuses), flags and logbook. Done when a bundle is queued.
         /// </summary>
         public void WatchServiceBundleUploads()
         {
@@ -267,19 +267,12 @@ namespace Brimerel.Agent.ServiceBundle
             }
             try
             {
-                var history = _historyManager.GetServiceBundleHistories().FirstOrDefault(h =>
-                    (request.Id > 0 && h.UploadRequestId == request.Id) || h.ServiceBundleFullPath == request.SourceFullFilePath);
                 var error = e.UploadFailureError ?? e.Exception?.Message;
                 var success = string.IsNullOrEmpty(error);
+                var name = Path.GetFileName(request.SourceFullFilePath);
                 IAConstants.IsServiceBundleUploadInProgess = false;
-                if (history != null)
-                {
-                    _historyManager.InsertOrUpdateServiceBundleHistory(history.RequestId, history.ServiceBundleName, history.ServiceBundleFullPath,
-                        success ? ServiceBundleState.NotificationCompleted : ServiceBundleState.Failed, ShareWithServiceType.Almanac,
-                        history.RequestedBy, history.RequestedByPrincipalId, history.RequestTargetDay, history.TargettedDate,
-                        history.MsSerialNumber, success, error);
-                }
-                var name = history?.ServiceBundleName ?? Path.GetFileName(request.SourceFullFilePath);
+                _historyManager.UpdateServiceBundleHistory(request.RequestedByPrincipalId, bool.TrueString, success, DateTime.UtcNow,
+                    error, name, request.Metadata, request.UploadData, request.Id);
                 _logbookManager.SendExecutionStatus(success ? ServiceBundleState.NotificationCompleted : ServiceBundleState.Failed,
                     ShareWithServiceType.Almanac, request.SourceFullFilePath, null, error, null, name, request.RequestedByUsername);
                 _logbookManager.AddLogBookEntryForSBUpload(ShareWithServiceType.Almanac,
