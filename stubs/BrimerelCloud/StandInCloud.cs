@@ -329,7 +329,7 @@ namespace Brimerel.AgentApiClient
         }
 
         /// <summary>
-        /// The released agent version (apps/lsms/instagent/releases.txt): line 1 the version, then optional
+        /// The released agent version (apps/lsms/instagent/releases.txt): line 1 the version (and the installer's SHA-256), then optional
         /// "ReleaseDate=yyyy-MM-dd" and "MinimumAgentSupported=x.y.z" lines. Null when the file is missing or invalid.
         /// </summary>
         public static AppVersionInfo ReadReleaseManifest()
@@ -341,7 +341,7 @@ namespace Brimerel.AgentApiClient
             }
 
             var lines = File.ReadAllLines(path).Select(l => l.Trim()).Where(l => l.Length > 0 && !l.StartsWith("#")).ToList();
-            if (lines.Count == 0 || !Version.TryParse(lines[0], out var version))
+            if (lines.Count == 0 || !Version.TryParse(lines[0].Split(' ', '\t')[0], out var version))
             {
                 return null;
             }

@@ -52,6 +52,7 @@ namespace Brimerel.Agent.Service.Logic
         /// </summary>
         public void StartListeningToUpdateManager()
         {
+            _updateManager.OnUpgradeStatusChanged -= HandleUpgradeStatusChanged;
             _updateManager.OnUpgradeStatusChanged += HandleUpgradeStatusChanged;
         }
 
@@ -80,7 +81,6 @@ namespace Brimerel.Agent.Service.Logic
                         break;
                     case UpdateToWixStatus.DownloadingInstaller:
                         _progressNotifier.RaiseNotifyUpgradeProgressEvent(AgentUpgradeStatus.Downloading);
-                        _updateManager.OnUpgradeStatusChanged -= HandleUpgradeStatusChanged;
                         break;
                 }
 
