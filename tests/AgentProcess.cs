@@ -60,6 +60,10 @@ namespace Brimerel.Agent.Service.Tests
                 RedirectStandardInput = true
             };
             info.EnvironmentVariables["MONO_REGISTRY_PATH"] = Path.Combine(Folder, "registry");
+            foreach (var variable in Environment)
+            {
+                info.EnvironmentVariables[variable.Key] = variable.Value;
+            }
             _process = new Process { StartInfo = info };
             _process.OutputDataReceived += (s, e) => { lock (_output) { _output.AppendLine(e.Data); } };
             _process.ErrorDataReceived += (s, e) => { lock (_output) { _output.AppendLine(e.Data); } };
@@ -139,6 +143,25 @@ namespace Brimerel.Agent.Service.Tests
                 _process.WaitForExit();
             }
             Http.Dispose();
+        }
+
+        /// <summary>More environment variables of the agent process (from the next Start on).</summary>
+        public System.Collections.Generic.Dictionary<string, string> Environment { get; } = new System.Collections.Generic.Dictionary<string, string>();
+
+        /// <summary>
+        /// Sets a value of HKLM\<paramref name="key"/> in the agent's Mono registry (a folder per key, lower case, with
+        /// values.xml); <paramref name="type"/> "string", "int" or "string-array" (items separated by '|').
+        /// </summary>
+        public void SetRegistryValue(string key, string name, string value, string type = "string")
+        {
+            var folder = Path.Combine(new[] { Folder, "registry", "LocalMachine" }.Concat(key.ToLowerInvariant().Split('\\')).ToArray());
+            Directory.CreateDirectory(folder);
+            var file = Path.Combine(folder, "values.xml");
+            var values = File.Exists(file) ? System.Xml.Linq.XElement.Load(file) : new System.Xml.Linq.XElement("values");
+            System.Xml.Linq.Extensions.Remove(values.Elements("value").Where(v => (string)v.Attribute("name") == name));
+            values.Add(new System.Xml.Linq.XElement("value", new System.Xml.Linq.XAttribute("name", name), new System.Xml.Linq.XAttribute("type", type),
+                type == "string-array" ? (object)value.Split('|').Select(item => new System.Xml.Linq.XElement("string", item)) : value));
+            values.Save(file);
         }
     }
 }
