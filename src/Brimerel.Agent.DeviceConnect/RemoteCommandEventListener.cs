@@ -9,7 +9,8 @@ namespace Brimerel.Agent.DeviceConnect
     /// <summary>
     /// Receives the cloud's remote commands for this device over the Device Connect channel and raises them as events:
     /// "Rename" (arg NewName), "Disconnect" (the cloud user's PrincipalId/UserName) and "LinkAdminUser" (the account
-    /// linked as admin after a registration). Without an explicit device it listens on the registered device.
+    /// linked as admin after a registration). It listens only on the device it was subscribed to (at start, registration
+    /// or reconnect), like the MQTT client it stands in for.
     /// </summary>
     public class RemoteCommandEventListener : IRemoteCommandEventListener, IDisposable
     {
@@ -56,7 +57,7 @@ namespace Brimerel.Agent.DeviceConnect
                     return null;
                 }
 
-                return _deviceId ?? (ICAgentSettingsInstance.HasToken() ? ICAgentSettingsInstance.Token?.DeviceId : null);
+                return _deviceId;
             }
         }
 

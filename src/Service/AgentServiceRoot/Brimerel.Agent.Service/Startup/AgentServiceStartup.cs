@@ -291,7 +291,7 @@ namespace Brimerel.Agent.Service.Startup
 	    /// </summary>
 	    public static void InitializeMqttClient()
 	    {
-	        if (FeatureToggle.TfcPlatform != TfcInstrumentPlatform.ChromeleonConnect)
+	        if (FeatureToggle.TfcPlatform != TfcInstrumentPlatform.DEVICECONNECT)
 	        {
 	            return;
 	        }
