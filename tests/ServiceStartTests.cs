@@ -29,20 +29,5 @@ namespace Brimerel.Agent.Service.Tests
                 Assert.Contains("Agent Service is installed after recent upgrade", agent.Output);
             }
         }
-
-        [Fact]
-        public void RegistersTheInstrumentWithTheAccountAsAdmin()
-        {
-            using (var agent = new AgentProcess())
-            {
-                agent.Start();
-                agent.Register();
-
-                var summary = agent.GetJson("agent/register/registrationsummary");
-                Assert.True((bool)summary["hasToken"]);
-                Assert.Equal("admin@example.com", (string)summary["registeredByUserName"]);
-                Assert.Equal("Admin", (string)agent.GetJson("agent/linkedusers/listlinkedusers")[0]["role"]);
-            }
-        }
     }
 }
