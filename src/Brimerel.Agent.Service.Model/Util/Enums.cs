@@ -123,7 +123,8 @@ namespace Brimerel.Agent.Service.Model.Util
         NoCancel = 0,
         Immediately,
         OnUnregistration,
-        PendingRequestOnly
+        // cancelalluploads sets this; the queue processor empties the queue on Immediately (one value)
+        PendingRequestOnly = Immediately
     }
 
     public enum UploadProgressType
