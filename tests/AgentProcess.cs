@@ -131,6 +131,13 @@ namespace Brimerel.Agent.Service.Tests
 
         public static string Base64(string text) => Convert.ToBase64String(Encoding.UTF8.GetBytes(text));
 
+        /// <summary>Ends the agent at once (as a power cut would), leaving its data as they are.</summary>
+        public void Kill()
+        {
+            _process.Kill();
+            _process.WaitForExit();
+        }
+
         public void Dispose()
         {
             if (_process != null && !_process.HasExited)
