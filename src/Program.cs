@@ -1,3 +1,4 @@
+using System;
 using Brimerel.Agent.Service.Startup;
 
 namespace Brimerel.Agent.Service
@@ -7,6 +8,8 @@ namespace Brimerel.Agent.Service
         public static void Main(string[] args)
         {
             TopshelfManager.Run();
+            // As a stopped service's host process does, end here even while work threads (uploads) still run.
+            Environment.Exit(Environment.ExitCode);
         }
     }
 }
