@@ -4,7 +4,6 @@ using Autofac;
 using Brimerel.Agent.Service.Contracts;
 using Brimerel.Agent.Service.Contracts.DeviceCommunication;
 using Brimerel.Agent.Service.Contracts.Logic;
-using Brimerel.Agent.Service.Logic;
 using Brimerel.ICSCommon.Model.Signatures;
 
 namespace Agent.InstrumentConfigReporter
@@ -111,9 +110,8 @@ namespace Agent.InstrumentConfigReporter
             switch (payload)
             {
                 case TngSignatureResponse signature when signature.Data != null:
-                    var processing = _signatureProcessingManager.Value as SignatureProcessingManager;
-                    var sent = processing?.ProcessSignature(new SignaturePacketWrapper { SignaturePacket = signature.Data, Secret = signature.Secret });
-                    _progressNotifier.RaiseNotifyLogOnly("Signature", $"{eventName}: signature stored, sent: {sent == true}");
+                    var sent = _signatureProcessingManager.Value.ProcessSignature(new SignaturePacketWrapper { SignaturePacket = signature.Data, Secret = signature.Secret });
+                    _progressNotifier.RaiseNotifyLogOnly("Signature", $"{eventName}: signature stored, sent: {sent}");
                     break;
                 case TngSessionCompletedResponse session:
                     _progressNotifier.RaiseNotifyLogOnly("Signature", $"{eventName}: signature session {session.Id} completed");

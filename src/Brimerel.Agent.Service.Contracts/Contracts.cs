@@ -10,6 +10,7 @@ using Brimerel.Agent.Service.Model.Util;
 using Brimerel.ICSCommon.Model.Gw;
 using Brimerel.ICSCommon.Model.Inst;
 using Brimerel.ICSCommon.Model.Security;
+using Brimerel.ICSCommon.Model.Signatures;
 using Brimerel.ICSCommon.Model.UserDetails;
 
 namespace Brimerel.Agent.Service.Contracts
@@ -148,10 +149,15 @@ namespace Brimerel.Agent.Service.Contracts
     // Registered in AgentLogicDI; no member is reached through them.
     public interface IPathManager
     {
+        string AgentRootFolder { get; }
+        string AgentLogFolder { get; }
+        string ServiceBundleFolder { get; }
+        string GetWorkFolder(string requestId);
     }
 
     public interface IZipFileManager
     {
+        void CreateZipFromDirectory(string sourceFolder, string zipFullPath);
     }
 
     public interface ISignatureManager
@@ -160,5 +166,6 @@ namespace Brimerel.Agent.Service.Contracts
 
     public interface ISignatureProcessingManager
     {
+        bool ProcessSignature(SignaturePacketWrapper packet);
     }
 }

@@ -15,7 +15,7 @@ namespace Brimerel.Agent.Service.Logic
     {
         public const string ServiceBundleFolderName = "ServiceBundles";
 
-        public string AgentRootFolder => Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, ICAgentPaths.ICAgentRootFolder));
+        public string AgentRootFolder => ICAgentPaths.ICAgentRootFolder;
 
         public string AgentLogFolder => ICAgentPaths.CloudAgentLogPath();
 

@@ -1,11 +1,9 @@
 using System;
 using System.Linq;
-using Autofac;
 using Brimerel.Agent.Service.Contracts;
 using Brimerel.Agent.Service.Contracts.Logic;
 using Brimerel.Agent.Service.Contracts.SqLite;
 using Brimerel.Agent.Service.Model.Util;
-using Brimerel.Agent.Service.Startup;
 
 namespace Brimerel.Agent.Service.Logic
 {
@@ -29,9 +27,11 @@ namespace Brimerel.Agent.Service.Logic
         private const string EventSource = "ServiceContact";
         private readonly ILocalAgentDb _localAgentDb;
         private readonly IProgressNotifier _progressNotifier;
+        private readonly ISignatureDb _signatureDb;
 
-        public ServiceContactInfoManager(ILocalAgentDb localAgentDb, IProgressNotifier progressNotifier)
+        public ServiceContactInfoManager(ILocalAgentDb localAgentDb, IProgressNotifier progressNotifier, ISignatureDb signatureDb)
         {
+            _signatureDb = signatureDb;
             _localAgentDb = localAgentDb;
             _progressNotifier = progressNotifier;
         }
@@ -66,7 +66,7 @@ namespace Brimerel.Agent.Service.Logic
                 UpdatedUtc = DateTime.UtcNow
             };
 
-            AgentDIBootstraper.DIContainer.Resolve<ISignatureDb>().SaveServiceContactInfo(info.DeviceId, info.InstrumentName,
+            _signatureDb.SaveServiceContactInfo(info.DeviceId, info.InstrumentName,
                 info.SerialNumbers, info.ServiceContactUserName, info.ServiceContactNumber);
             _progressNotifier.RaiseNotifyLogOnly(EventSource,
                 $"Service contact info written to the signature database: {info.ServiceContactUserName} {info.ServiceContactNumber}, serial numbers {info.SerialNumbers}");

@@ -20,8 +20,8 @@ namespace Brimerel.Agent.Service.Logic
     {
         public const string ShareWithServiceTypeShareFiles = "ShareFiles";
         private const string EventSource = "ShareWithService";
-        private readonly PathManager _pathManager;
-        private readonly ZipFileManager _zipFileManager;
+        private readonly IPathManager _pathManager;
+        private readonly IZipFileManager _zipFileManager;
         private readonly IProgressNotifier _progressNotifier;
         private readonly Lazy<ICloudUploader> _cloudUploader;
         private readonly Lazy<IUploadQueueProcessor> _uploadQueueProcessor;
@@ -30,8 +30,8 @@ namespace Brimerel.Agent.Service.Logic
         public ShareFilesWithServiceManager(IPathManager pathManager, IZipFileManager zipFileManager, IProgressNotifier progressNotifier,
             Lazy<ICloudUploader> cloudUploader, Lazy<IUploadQueueProcessor> uploadQueueProcessor)
         {
-            _pathManager = (PathManager)pathManager; // IPathManager and IZipFileManager declare no members
-            _zipFileManager = (ZipFileManager)zipFileManager;
+            _pathManager = pathManager;
+            _zipFileManager = zipFileManager;
             _progressNotifier = progressNotifier;
             _cloudUploader = cloudUploader;
             _uploadQueueProcessor = uploadQueueProcessor;

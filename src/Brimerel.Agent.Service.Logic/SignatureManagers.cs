@@ -1,10 +1,8 @@
 using System;
-using Autofac;
 using Brimerel.Agent.Service.Contracts;
 using Brimerel.Agent.Service.Contracts.Logic;
 using Brimerel.Agent.Service.Contracts.SqLite;
 using Brimerel.Agent.Service.Model.Util;
-using Brimerel.Agent.Service.Startup;
 using Brimerel.ICSCommon.Model.Signatures;
 using Newtonsoft.Json;
 
@@ -57,9 +55,12 @@ namespace Brimerel.Agent.Service.Logic
         private readonly IGwClientFactory _gwClientFactory;
         private readonly ICloudConnectionManager _cloudConnectionManager;
         private readonly IProgressNotifier _progressNotifier;
+        private readonly ISignatureDb _signatureDb;
 
-        public SignatureProcessingManager(IGwClientFactory gwClientFactory, ICloudConnectionManager cloudConnectionManager, IProgressNotifier progressNotifier)
+        public SignatureProcessingManager(IGwClientFactory gwClientFactory, ICloudConnectionManager cloudConnectionManager, IProgressNotifier progressNotifier,
+            ISignatureDb signatureDb)
         {
+            _signatureDb = signatureDb;
             _gwClientFactory = gwClientFactory;
             _cloudConnectionManager = cloudConnectionManager;
             _progressNotifier = progressNotifier;
@@ -69,16 +70,15 @@ namespace Brimerel.Agent.Service.Logic
         public bool ProcessSignature(SignaturePacketWrapper packet)
         {
             var deviceId = ICAgentSettingsInstance.Token?.DeviceId;
-            var db = AgentDIBootstraper.DIContainer.Resolve<ISignatureDb>();
-            var id = db.InsertSignature(deviceId, JsonConvert.SerializeObject(packet));
+            var id = _signatureDb.InsertSignature(deviceId, JsonConvert.SerializeObject(packet));
             var error = SignatureManager.Send(_gwClientFactory, _cloudConnectionManager, packet, deviceId);
             if (error != null)
             {
-                db.MarkFailed(id, error);
+                _signatureDb.MarkFailed(id, error);
                 _progressNotifier.RaiseNotifyLogOnly(SignatureManager.EventSource, $"Signature {id} stored, not sent yet: {error}");
                 return false;
             }
-            db.MarkSent(id);
+            _signatureDb.MarkSent(id);
             _progressNotifier.RaiseNotifyLogOnly(SignatureManager.EventSource, $"Signature {id} sent to the cloud");
             return true;
         }
@@ -92,9 +92,12 @@ namespace Brimerel.Agent.Service.Logic
         private readonly IGwClientFactory _gwClientFactory;
         private readonly ICloudConnectionManager _cloudConnectionManager;
         private readonly IProgressNotifier _progressNotifier;
+        private readonly ISignatureDb _signatureDb;
 
-        public LocalSignatureRetryLogic(IGwClientFactory gwClientFactory, ICloudConnectionManager cloudConnectionManager, IProgressNotifier progressNotifier)
+        public LocalSignatureRetryLogic(IGwClientFactory gwClientFactory, ICloudConnectionManager cloudConnectionManager, IProgressNotifier progressNotifier,
+            ISignatureDb signatureDb)
         {
+            _signatureDb = signatureDb;
             _gwClientFactory = gwClientFactory;
             _cloudConnectionManager = cloudConnectionManager;
             _progressNotifier = progressNotifier;
@@ -104,8 +107,7 @@ namespace Brimerel.Agent.Service.Logic
         {
             try
             {
-                var db = AgentDIBootstraper.DIContainer.Resolve<ISignatureDb>();
-                var unsent = db.GetUnsentSignatures(DateTime.UtcNow - RetryWindow);
+                var unsent = _signatureDb.GetUnsentSignatures(DateTime.UtcNow - RetryWindow);
                 var sent = 0;
                 foreach (var record in unsent)
                 {
@@ -116,20 +118,20 @@ namespace Brimerel.Agent.Service.Logic
                     }
                     catch (JsonException ex)
                     {
-                        db.MarkFailed(record.Id, "Unreadable packet: " + ex.Message);
+                        _signatureDb.MarkFailed(record.Id, "Unreadable packet: " + ex.Message);
                         continue;
                     }
                     var error = SignatureManager.Send(_gwClientFactory, _cloudConnectionManager, packet, record.DeviceId ?? ICAgentSettingsInstance.Token?.DeviceId);
                     if (error != null)
                     {
-                        db.MarkFailed(record.Id, error);
+                        _signatureDb.MarkFailed(record.Id, error);
                         if (!_cloudConnectionManager.IsConnectAllowed || !ICAgentSettingsInstance.HasToken())
                         {
                             break; // nothing else can go either; next run tries again
                         }
                         continue;
                     }
-                    db.MarkSent(record.Id);
+                    _signatureDb.MarkSent(record.Id);
                     sent++;
                 }
                 _progressNotifier.RaiseNotifyLogOnly(SignatureManager.EventSource, $"Signature retry: {sent} of {unsent.Count} unsent signature(s) sent");
@@ -144,7 +146,7 @@ namespace Brimerel.Agent.Service.Logic
         {
             try
             {
-                var deleted = AgentDIBootstraper.DIContainer.Resolve<ISignatureDb>().DeleteOlderThan(DateTime.UtcNow - KeepRecords);
+                var deleted = _signatureDb.DeleteOlderThan(DateTime.UtcNow - KeepRecords);
                 _progressNotifier.RaiseNotifyLogOnly(SignatureManager.EventSource, $"Deleted {deleted} signature record(s) older than {KeepRecords.TotalDays} days");
             }
             catch (Exception ex)

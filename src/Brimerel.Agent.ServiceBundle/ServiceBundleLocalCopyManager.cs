@@ -19,7 +19,7 @@ namespace Brimerel.Agent.ServiceBundle
         private const string EventSource = "ServiceBundle";
         private readonly ServiceBundleManager _serviceBundleManager;
         private readonly ServiceBundleHistoryManager _historyManager;
-        private readonly PathManager _pathManager;
+        private readonly IPathManager _pathManager;
         private readonly IProgressNotifier _progressNotifier;
 
         public ServiceBundleLocalCopyManager(IServiceBundleManager serviceBundleManager, IServiceBundleHistoryManager historyManager,
@@ -28,7 +28,7 @@ namespace Brimerel.Agent.ServiceBundle
         // The service-bundle DI interfaces declare no members (they only name the parts), so the parts are used as the classes they are.
             _serviceBundleManager = (ServiceBundleManager)serviceBundleManager;
             _historyManager = (ServiceBundleHistoryManager)historyManager;
-            _pathManager = (PathManager)pathManager;
+            _pathManager = pathManager;
             _progressNotifier = progressNotifier;
         }
 

@@ -29,8 +29,8 @@ namespace Brimerel.Agent.ServiceBundle
 
         private readonly ILocalAgentDb _localAgentDb;
         private readonly IProgressNotifier _progressNotifier;
-        private readonly PathManager _pathManager;
-        private readonly ZipFileManager _zipFileManager;
+        private readonly IPathManager _pathManager;
+        private readonly IZipFileManager _zipFileManager;
         private readonly ServiceBundleFileNameManager _fileNameManager;
         private readonly ServiceBundleHistoryManager _historyManager;
         private readonly IServiceBundleLogbookManager _logbookManager;
@@ -50,8 +50,8 @@ namespace Brimerel.Agent.ServiceBundle
         // The service-bundle DI interfaces declare no members (they only name the parts), so the parts are used as the classes they are.
             _localAgentDb = localAgentDb;
             _progressNotifier = progressNotifier;
-            _pathManager = (PathManager)pathManager;
-            _zipFileManager = (ZipFileManager)zipFileManager;
+            _pathManager = pathManager;
+            _zipFileManager = zipFileManager;
             _fileNameManager = (ServiceBundleFileNameManager)fileNameManager;
             _historyManager = (ServiceBundleHistoryManager)historyManager;
             _logbookManager = logbookManager;

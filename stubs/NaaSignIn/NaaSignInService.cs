@@ -7,7 +7,6 @@
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
-using System.Configuration;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -15,6 +14,7 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Threading.Tasks;
 using System.Web;
+using Brimerel.AgentApiClient;
 using Newtonsoft.Json;
 using Tfc.Naa.Sdk.Model;
 
@@ -144,7 +144,7 @@ namespace Brimerel.Agent.Service.NaaSignInStandIn
                 Write(context.Response, 200, Form(p, null), "text/html");
                 return;
             }
-            var account = ReadAccounts().FirstOrDefault(a => string.Equals(a.UserName, userName, StringComparison.OrdinalIgnoreCase));
+            var account = StandInCloud.GetAccounts().FirstOrDefault(a => string.Equals(a.UserName, userName, StringComparison.OrdinalIgnoreCase));
             if (account == null || account.Password != p["password"])
             {
                 Write(context.Response, 401, Form(p, "Wrong user name or password."), "text/html");
@@ -178,16 +178,6 @@ namespace Brimerel.Agent.Service.NaaSignInStandIn
                 + "<p><button type=\"submit\">Sign in</button></p></form></body></html>";
         }
 
-        private static List<Account> ReadAccounts()
-        {
-            var folder = ConfigurationManager.AppSettings["StandInCloudFolder"];
-            folder = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, string.IsNullOrWhiteSpace(folder) ? "StandInCloud" : folder);
-            var file = Path.Combine(folder, "accounts.json");
-            return File.Exists(file)
-                ? JsonConvert.DeserializeObject<List<Account>>(File.ReadAllText(file)) ?? new List<Account>()
-                : new List<Account>();
-        }
-
         private static void Write(HttpListenerResponse response, int status, string text, string contentType = "text/plain")
         {
             var bytes = Encoding.UTF8.GetBytes(text);
@@ -212,19 +202,9 @@ namespace Brimerel.Agent.Service.NaaSignInStandIn
             return Convert.ToBase64String(bytes).TrimEnd('=').Replace('+', '-').Replace('/', '_');
         }
 
-        private class Account
-        {
-            public string UserName { get; set; }
-            public string Password { get; set; }
-            public string PrincipalId { get; set; }
-            public string FirstName { get; set; }
-            public string LastName { get; set; }
-            public string ContactNumber { get; set; }
-        }
-
         private class Grant
         {
-            public Account Account;
+            public StandInAccount Account;
             public string ClientId;
             public string RedirectUri;
             public string CodeChallenge;

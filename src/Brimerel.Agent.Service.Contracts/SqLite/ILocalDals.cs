@@ -77,6 +77,7 @@ namespace Brimerel.Agent.Service.Contracts.SqLite
         void RemoveServiceContactProvider(string userName);
         LocalLinkedUser GetServiceContactUser();
         void DeleteAll();
+        void Delete(string userName);
         /// <summary>Inserts or replaces the user.</summary>
         void Insert(LocalLinkedUser user);
         /// <summary>Makes the user the only active one; returns its principal id (null when not linked).</summary>
@@ -150,8 +151,8 @@ namespace Brimerel.Agent.Service.Contracts.SqLite
     {
         /// <summary>True if the extension, file name, or any of a list of names (separated by | ; , or new lines) is risky.</summary>
         bool CheckForRiskyFileExtensions(string fileNameOrList);
-        /// <summary>Replaces the risky-extension list. Items are strings or objects with an Extension/FileExtension/Name property.</summary>
-        void InsertFileExtensions<T>(IEnumerable<T> extensions);
+        /// <summary>Replaces the risky-extension list.</summary>
+        void InsertFileExtensions(IEnumerable<string> extensions);
     }
 
     public interface ILocalSymptomCodeDal

@@ -147,10 +147,7 @@ namespace Brimerel.Agent.Service.DeviceConnect.LinkUserManager
                 result.Error = "Unable to unlink user: " + (unlinked?.ErrorDetail ?? unlinked?.Error);
                 return result;
             }
-            // the DAL has no single-user delete: keep the others (with their flags) and write them back
-            var others = _localAgentDb.LinkedUserDal.ListLinkedUsers().Where(u => u.UserName != local.UserName).ToList();
-            _localAgentDb.LinkedUserDal.DeleteAll();
-            others.ForEach(_localAgentDb.LinkedUserDal.Insert);
+            _localAgentDb.LinkedUserDal.Delete(local.UserName);
             _progressNotifier.RaiseNotify(EventSource, $"User '{local.UserName}' unlinked from this instrument", ProgressNotifyColor.Info);
             return result;
         }

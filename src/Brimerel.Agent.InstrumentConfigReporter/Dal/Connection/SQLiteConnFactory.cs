@@ -29,15 +29,7 @@ namespace Brimerel.Agent.InstrumentConfigReporter.Dal.Connection
 
         public static string DatabasePath(string fileName)
         {
-            var root = ICAgentPaths.ICAgentRootFolder;
-            if (string.IsNullOrWhiteSpace(root))
-            {
-                root = "AgentData";
-            }
-
-            root = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, root);
-            Directory.CreateDirectory(root);
-            return Path.Combine(root, fileName);
+            return Path.Combine(ICAgentPaths.ICAgentRootFolder, fileName);
         }
 
         public SQLiteConnection CreateSQLiteConnection()

@@ -99,6 +99,11 @@ namespace Brimerel.Agent.InstrumentConfigReporter.Dal.SqLite
             Execute("DELETE FROM LinkedUser");
         }
 
+        public void Delete(string userName)
+        {
+            Execute("DELETE FROM LinkedUser WHERE UserName = @u", ("@u", userName));
+        }
+
         public void Insert(LocalLinkedUser user)
         {
             if (string.IsNullOrWhiteSpace(user?.UserName))

@@ -4,7 +4,6 @@ using System.Data.SQLite;
 using System.Linq;
 using Brimerel.Agent.Service.Contracts.SqLite;
 using Newtonsoft.Json;
-using Newtonsoft.Json.Linq;
 using SymptomCodeModel = Brimerel.ICSCommon.Model.SymptomCode.SymptomCode;
 
 namespace Brimerel.Agent.InstrumentConfigReporter.Dal.SqLite
@@ -38,7 +37,6 @@ namespace Brimerel.Agent.InstrumentConfigReporter.Dal.SqLite
     public class LocalFileExtensionsDal : LocalDalBase, ILocalFileExtensionsDal
     {
         private static readonly char[] ListSeparators = { '|', ';', ',', '\r', '\n' };
-        private static readonly string[] ExtensionPropertyNames = { "Extension", "FileExtension", "Name", "Value" };
 
         public LocalFileExtensionsDal(SQLiteConnection connection) : base(connection)
         {
@@ -74,10 +72,9 @@ namespace Brimerel.Agent.InstrumentConfigReporter.Dal.SqLite
             return name.Substring(dot + 1).Trim();
         }
 
-        public void InsertFileExtensions<T>(IEnumerable<T> extensions)
+        public void InsertFileExtensions(IEnumerable<string> extensions)
         {
-            var values = (extensions ?? Enumerable.Empty<T>())
-                .Select(TextOf)
+            var values = (extensions ?? Enumerable.Empty<string>())
                 .Where(e => !string.IsNullOrWhiteSpace(e))
                 .Select(e => e.Trim().TrimStart('*').TrimStart('.'))
                 .Distinct(StringComparer.OrdinalIgnoreCase)
@@ -87,24 +84,6 @@ namespace Brimerel.Agent.InstrumentConfigReporter.Dal.SqLite
                 Execute("DELETE FROM RiskyFileExtension");
                 values.ForEach(e => Execute("INSERT OR IGNORE INTO RiskyFileExtension (Extension) VALUES (@e)", ("@e", e)));
             });
-        }
-
-        private static string TextOf<T>(T item)
-        {
-            if (item == null || item is string)
-            {
-                return item as string;
-            }
-
-            var token = JToken.FromObject(item);
-            if (token is JObject obj)
-            {
-                var property = obj.Properties().FirstOrDefault(p =>
-                    ExtensionPropertyNames.Any(n => string.Equals(n, p.Name, StringComparison.OrdinalIgnoreCase)));
-                return property?.Value?.ToString();
-            }
-
-            return token.ToString();
         }
     }
 }
