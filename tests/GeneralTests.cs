@@ -74,10 +74,9 @@ namespace Brimerel.Agent.Service.Tests
             using (var agent = new AgentProcess())
             {
                 // The acquisition service reports a queued sequence (Mono keeps the registry in files).
-                var key = Path.Combine(agent.Folder, "registry", "LocalMachine", "software", "wow6432node", "finnigan", "xcalibur", "acquisition");
-                Directory.CreateDirectory(key);
-                File.WriteAllText(Path.Combine(key, "values.xml"),
-                    "<values><value name=\"Connected\" type=\"int\">1</value><value name=\"Queue\" type=\"string-array\"><string>Seq1</string></value></values>");
+                const string acquisition = @"SOFTWARE\Wow6432Node\Finnigan\XCalibur\Acquisition";
+                agent.SetRegistryValue(acquisition, "Connected", "1", "int");
+                agent.SetRegistryValue(acquisition, "Queue", "Seq1", "string-array");
                 agent.Start();
                 var status = agent.GetJson(General + "agentservicestatus");
                 Assert.Equal(2, (int)status["isBusy"]);

@@ -1,5 +1,4 @@
 using System;
-using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
@@ -82,10 +81,7 @@ namespace Brimerel.Agent.Service.Tests
             {
                 agent.Start();
                 Assert.False((bool)agent.GetJson("agent/general/getIsXcalInstalled"));
-                // Mono's registry in files: HKLM\SOFTWARE\Wow6432Node\Brimerel Scientific\Installed Version Info\Xcalibur\4.5, Version.
-                var key = Path.Combine(agent.Folder, "registry", "LocalMachine", "software", "wow6432node", "brimerel scientific", "installed version info", "xcalibur", "4.5");
-                Directory.CreateDirectory(key);
-                File.WriteAllText(Path.Combine(key, "values.xml"), "<values>\n<value name=\"Version\"\ntype=\"string\">4.5.445.18</value>\n</values>");
+                agent.SetRegistryValue(@"SOFTWARE\Wow6432Node\Brimerel Scientific\Installed Version Info\Xcalibur\4.5", "Version", "4.5.445.18");
                 Assert.True((bool)agent.GetJson("agent/general/getIsXcalInstalled"));
                 Assert.Contains("Xcalibur 4.5.445.18 is installed", agent.Output);
             }

@@ -13,13 +13,12 @@ namespace Brimerel.Agent.Service.Tests
         private const string Xcalibur = @"SOFTWARE\Wow6432Node\Finnigan\XCalibur\CurrentConfig";
         private const string Chromeleon = @"SOFTWARE\Wow6432Node\Dionex\Chromeleon\7\Devices";
 
-        /// <summary>Writes a device into the agent's Mono registry (a folder per key, its values in values.xml).</summary>
+        /// <summary>Writes a device into the agent's Mono registry.</summary>
         private static void Device(AgentProcess agent, string key, string name, string model, string type, string serial = null)
         {
-            var dir = Path.Combine(agent.Folder, "registry", "LocalMachine", key.ToLowerInvariant().Replace('\\', '/'), name.ToLowerInvariant());
-            Directory.CreateDirectory(dir);
-            File.WriteAllText(Path.Combine(dir, "values.xml"), $"<values><value name=\"Model\" type=\"string\">{model}</value>" +
-                $"<value name=\"Type\" type=\"string\">{type}</value><value name=\"SerialNumber\" type=\"string\">{serial}</value></values>");
+            agent.SetRegistryValue(key + "\\" + name, "Model", model);
+            agent.SetRegistryValue(key + "\\" + name, "Type", type);
+            agent.SetRegistryValue(key + "\\" + name, "SerialNumber", serial ?? "");
         }
 
         private static string Runmanager(AgentProcess agent, string route) => agent.GetJson("agent/runmanager/" + route).ToString(Newtonsoft.Json.Formatting.None);
