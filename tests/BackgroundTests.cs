@@ -24,7 +24,8 @@ namespace Brimerel.Agent.Service.Tests
                 agent.Register(); // with Almanac off, the cloud takes no events
                 agent.WaitForOutput("Previously installed software detected. Number of changes detected: 2", TimeSpan.FromSeconds(30));
                 agent.SetRegistryValue(Software + @"Brimerel\mzVault", "Version", "2.4"); // seen by the registry watcher
-                agent.WaitForOutput("New installed software detected. Number of changes detected: 1", TimeSpan.FromSeconds(120));
+                agent.SetRegistryValue(Software + @"Brimerel Scientific\Installed Version Info\Freestyle\1.8", "Install Date", "20261205");
+                agent.WaitForOutput("New installed software detected. Number of changes detected: 2", TimeSpan.FromSeconds(120));
                 agent.WaitForOutput("buffered event(s) kept for later: Almanac Disabled", TimeSpan.FromSeconds(30));
                 agent.PostJson("agent/general/changealmanacstatus", true);
                 agent.Stop(); // the shutdown record sends what was kept
@@ -32,7 +33,7 @@ namespace Brimerel.Agent.Service.Tests
                 Assert.Equal(2, software.Length);
                 Assert.True((bool)software[0]["FirstTimeDetectingSoftware"]);
                 Assert.Equal(new[] { "tracefinder 5.1", "mzvault 2.3" }, software[0]["SoftwareChangeDetails"].Select(d => (string)d["SoftwareDisplay"]));
-                Assert.Equal("mzvault 2.4", (string)software[1]["SoftwareChangeDetails"].Single()["SoftwareDisplay"]);
+                Assert.Equal(new[] { "freestyle 1.8", "mzvault 2.4" }, software[1]["SoftwareChangeDetails"].Select(d => (string)d["SoftwareDisplay"]).OrderBy(d => d));
 
                 agent.Start();
                 agent.Stop();

@@ -151,12 +151,14 @@ namespace Brimerel.Agent.Service.Tests
                 var file = Path.Combine(Files(agent, "Transfer", 0, "report.pdf"), "report.pdf");
                 const string url = "http://127.0.0.1:42899/bucket/report.pdf?X-Amz-Signature=abc";
 
-                Assert.True((bool)agent.PostJson("agent/filetransfer/upload", new { FullFilePath = file, SecureUrl = url })["result"]);
+                Assert.True((bool)agent.PostJson("agent/filetransfer/upload", new { FullFilePath = file, SecureUrl = url }));
                 Assert.Equal(File.ReadAllBytes(file), stored.ToArray());
                 var copy = Path.Combine(agent.Folder, "copy.pdf");
                 Assert.True((bool)agent.PostJson("agent/filetransfer/download", new { PresignedUrl = url, DownloadPath = copy }));
                 Assert.Equal(stored.ToArray(), File.ReadAllBytes(copy));
-                Assert.False(agent.Post("agent/filetransfer/upload", new { FullFilePath = file + ".missing", SecureUrl = url }).IsSuccessStatusCode);
+                var missing = agent.Post("agent/filetransfer/upload", new { FullFilePath = file + ".missing", SecureUrl = url });
+                Assert.Equal(HttpStatusCode.BadRequest, missing.StatusCode);
+                Assert.Contains("report.pdf.missing", missing.Content.ReadAsStringAsync().Result);
             }
         }
 

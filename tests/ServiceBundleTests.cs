@@ -38,6 +38,7 @@ namespace Brimerel.Agent.Service.Tests
                     Assert.Contains("RequestSupport/InstrumentConfiguration.json", files);
                     Assert.DoesNotContain("Agent/agent.key", files);
                     Assert.Contains((string)done["serviceBundleName"], File.ReadAllText(Path.Combine(agent.CloudFolder, "storage.json")));
+                    Assert.Equal(new[] { "Pending ", "Pending ", "NotificationCompleted " }, Statuses(agent, done, "NotificationCompleted"));
                 }
                 Assert.Equal(2, agent.GetJson(Api + "getservicebundlehistories").Count());
             }
@@ -98,6 +99,7 @@ namespace Brimerel.Agent.Service.Tests
                 Assert.Equal("Failed", (string)failed["state"]);
                 Assert.Equal("Almanac Agent was disconnected while service bundle generation was in progress", (string)failed["failedReason"]);
                 agent.WaitForOutput("has stopped", TimeSpan.FromSeconds(60));
+                Assert.Contains("Failed " + failed["failedReason"], Statuses(agent, failed, "Failed"));
                 File.Delete(Path.Combine(agent.Folder, "AgentData", "Logs", "icagent_big.log")); // big: not kept in /tmp
                 Directory.Delete(Path.Combine(agent.Folder, "AgentData", "ServiceBundles"), true);
                 if (Directory.Exists(Path.Combine(agent.CloudFolder, "storage")))
@@ -113,11 +115,36 @@ namespace Brimerel.Agent.Service.Tests
             var agent = new AgentProcess();
             agent.Start();
             agent.Register();
+            agent.PostJson("agent/general/changealmanacstatus", true); // the cloud takes bundle statuses with Almanac on
             foreach (var day in new[] { 1, 2 })
             {
                 WriteLog(agent, $"icagent_Not_Set-2024050{day}.log", new byte[] { 65, 10 }, new DateTime(2024, 5, day, 10, 0, 0));
             }
             return agent;
+        }
+
+        /// <summary>The statuses of a bundle that the stand-in cloud received, once the one expected is among them.</summary>
+        private static string[] Statuses(AgentProcess agent, JToken history, string expected)
+        {
+            for (var i = 0; i < 150; i++, Thread.Sleep(200))
+            {
+                string events;
+                try
+                {
+                    events = File.ReadAllText(Path.Combine(agent.CloudFolder, "events.json"));
+                }
+                catch (IOException)
+                {
+                    continue; // the stand-in cloud replaces the file by a delete and a move
+                }
+                var statuses = JArray.Parse(events).Where(e => (string)e["Kind"] == "ServiceBundleExecutionStatus").Select(e => e["Data"])
+                    .Where(e => (string)e["RequestId"] == (string)history["requestId"] && (string)e["FileName"] == (string)history["serviceBundleName"]).ToArray();
+                if (statuses.Any(e => (string)e["Status"] == expected))
+                {
+                    return statuses.Select(e => (string)e["Status"] + " " + e["ErrorMessage"]).ToArray();
+                }
+            }
+            throw new TimeoutException("No " + expected + " status in the cloud. Output:\n" + agent.Output);
         }
 
         private static void WriteLog(AgentProcess agent, string name, byte[] content, DateTime written)

@@ -42,7 +42,7 @@ namespace Brimerel.Agent.Service.Tests
             public void Dispose() => _connection.Dispose();
         }
 
-        // a release in the stand-in cloud: the installer, and the manifest line with its SHA-256
+        // a release in the stand-in cloud: the installer, and the manifest line with its SHA-256 appended after the released 3.2.0.0
         private static byte[] Release(AgentProcess agent, string version, string releaseDate)
         {
             var folder = Path.Combine(agent.CloudFolder, "apps", "lsms", "instagent");
@@ -51,7 +51,7 @@ namespace Brimerel.Agent.Service.Tests
             File.WriteAllBytes(Path.Combine(folder, "BrimerelAlmanacAgentInstaller.exe"), installer);
             using (var sha = SHA256.Create())
             {
-                File.WriteAllText(Path.Combine(folder, "releases.txt"),
+                File.AppendAllText(Path.Combine(folder, "releases.txt"),
                     $"{version} {BitConverter.ToString(sha.ComputeHash(installer)).Replace("-", "")}\nReleaseDate={releaseDate}\n");
             }
             return installer;

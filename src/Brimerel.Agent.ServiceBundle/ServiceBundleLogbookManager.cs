@@ -19,11 +19,14 @@ namespace Brimerel.Agent.ServiceBundle
         private readonly ILocalAgentDb _localAgentDb;
         private readonly IProgressNotifier _progressNotifier;
         private readonly ServiceBundleHistoryManager _historyManager;
+        private readonly IGwClientFactory _gwClientFactory;
 
-        public ServiceBundleLogbookManager(ILocalAgentDb localAgentDb, IProgressNotifier progressNotifier, IServiceBundleHistoryManager historyManager)
+        public ServiceBundleLogbookManager(ILocalAgentDb localAgentDb, IProgressNotifier progressNotifier, IServiceBundleHistoryManager historyManager,
+            IGwClientFactory gwClientFactory)
         {
             _localAgentDb = localAgentDb;
             _progressNotifier = progressNotifier;
+            _gwClientFactory = gwClientFactory;
             _historyManager = (ServiceBundleHistoryManager)historyManager; // its reading members are not on the DI interface
         }
 
@@ -35,6 +38,14 @@ namespace Brimerel.Agent.ServiceBundle
                 errorMessage, warnings ?? new List<string>(), progress, isUploaded, DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"));
             _progressNotifier.RaiseNotifyLogOnly(EventSource,
                 $"Service bundle {serviceBundleName} ({type}) requested by {requestedBy}: {state}" + (errorMessage == null ? "" : " - " + errorMessage));
+            var result = _gwClientFactory.UpdateServiceBundleUploadStatus(new UpdateServiceBundleExecutionStatus
+            {
+                RequestId = IAConstants.RequestId, Status = state.ToString(), FileName = serviceBundleName, ErrorMessage = errorMessage, RequestedBy = requestedBy
+            });
+            if (!result.IsSuccess)
+            {
+                _progressNotifier.RaiseNotifyLogOnly(EventSource, $"Service bundle status not sent to the cloud: {result.ErrorDetail ?? result.Error}");
+            }
         }
 
         public void AddLogBookEntryForSBUpload(ShareWithServiceType type, string message, UploadData uploadData, bool isError)

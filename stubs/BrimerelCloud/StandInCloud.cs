@@ -329,8 +329,9 @@ namespace Brimerel.AgentApiClient
         }
 
         /// <summary>
-        /// The released agent version (apps/lsms/instagent/releases.txt): line 1 the version (and the installer's SHA-256), then optional
-        /// "ReleaseDate=yyyy-MM-dd" and "MinimumAgentSupported=x.y.z" lines. Null when the file is missing or invalid.
+        /// The released agent version (apps/lsms/instagent/releases.txt): one release per line, the version (and the installer's SHA-256),
+        /// each optionally followed by its "ReleaseDate=yyyy-MM-dd" and "MinimumAgentSupported=x.y.z" lines; the highest version is the
+        /// released one, as the updater reads it. Null when the file is missing or names no version.
         /// </summary>
         public static AppVersionInfo ReadReleaseManifest()
         {
@@ -340,29 +341,28 @@ namespace Brimerel.AgentApiClient
                 return null;
             }
 
-            var lines = File.ReadAllLines(path).Select(l => l.Trim()).Where(l => l.Length > 0 && !l.StartsWith("#")).ToList();
-            if (lines.Count == 0 || !Version.TryParse(lines[0].Split(' ', '\t')[0], out var version))
-            {
-                return null;
-            }
-
-            var info = new AppVersionInfo
-            {
-                CurrentVersion = version.ToString(),
-                ReleaseDate = File.GetLastWriteTimeUtc(path).Date,
-                MinimumAgentSupported = version.ToString()
-            };
-            foreach (var line in lines.Skip(1))
+            AppVersionInfo info = null, release = null;
+            foreach (var line in File.ReadAllLines(path).Select(l => l.Trim()).Where(l => l.Length > 0 && !l.StartsWith("#")))
             {
                 var pair = line.Split(new[] { '=' }, 2);
                 var value = pair.Length == 2 ? pair[1].Trim() : null;
-                if (pair[0].Trim().Equals("ReleaseDate", StringComparison.OrdinalIgnoreCase) && DateTime.TryParse(value, out var date))
+                if (value == null && Version.TryParse(line.Split(' ', '\t')[0], out var version))
                 {
-                    info.ReleaseDate = DateTime.SpecifyKind(date, DateTimeKind.Utc);
+                    release = new AppVersionInfo
+                    {
+                        CurrentVersion = version.ToString(),
+                        ReleaseDate = File.GetLastWriteTimeUtc(path).Date,
+                        MinimumAgentSupported = version.ToString()
+                    };
+                    info = info == null || version > Version.Parse(info.CurrentVersion) ? release : info;
                 }
-                else if (pair[0].Trim().Equals("MinimumAgentSupported", StringComparison.OrdinalIgnoreCase) && Version.TryParse(value, out var min))
+                else if (release != null && pair[0].Trim().Equals("ReleaseDate", StringComparison.OrdinalIgnoreCase) && DateTime.TryParse(value, out var date))
                 {
-                    info.MinimumAgentSupported = min.ToString();
+                    release.ReleaseDate = DateTime.SpecifyKind(date, DateTimeKind.Utc);
+                }
+                else if (release != null && pair[0].Trim().Equals("MinimumAgentSupported", StringComparison.OrdinalIgnoreCase) && Version.TryParse(value, out var min))
+                {
+                    release.MinimumAgentSupported = min.ToString();
                 }
             }
 

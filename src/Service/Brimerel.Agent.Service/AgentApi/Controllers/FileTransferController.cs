@@ -14,7 +14,7 @@ namespace Brimerel.Agent.Service.AgentApi.Controllers
       {
         using (var client = new FileTransferClient())
         {
-          var result = client.UploadFile(uploadFileInfo.FullFilePath, uploadFileInfo.SecureUrl);
+          bool result = client.UploadFile(uploadFileInfo.FullFilePath, uploadFileInfo.SecureUrl).GetAwaiter().GetResult();
           return Ok(result);
         }
       }

@@ -1,4 +1,6 @@
+// Stand-in for RegistryUtils.RegistryMonitor, an outside library (RegNotifyChangeKeyValue) that is not served here.
 using System;
+using System.IO;
 using System.Linq;
 using System.Text;
 using System.Threading;
@@ -9,8 +11,10 @@ namespace RegistryUtils
     /// <summary>
     /// Watches a registry key with its whole subtree and raises <see cref="RegChanged"/> when its subkeys or values
     /// change (as RegNotifyChangeKeyValue with watchSubtree would). There is no change notification outside
-    /// Windows (Mono keeps the registry in files), so the subtree is read every <see cref="PollInterval"/> and
-    /// compared with the previous reading. A key that does not exist yet is watched for its creation.
+    /// Windows: Mono keeps the registry in files, a folder per key with its values in values.xml, so the key's folder
+    /// is read every <see cref="PollInterval"/> and compared with the previous reading. No registry key is opened:
+    /// Mono shares one handle per key path, and closing a copy would close the keys that other code has open.
+    /// A key that does not exist yet is watched for its creation.
     /// </summary>
     public class RegistryMonitor : IDisposable
     {
@@ -90,15 +94,13 @@ namespace RegistryUtils
         {
             try
             {
-                using (var key = BaseKey(_hive).OpenSubKey(_subKey))
+                var folder = new DirectoryInfo(Path.Combine(HiveFolder(_hive), _subKey.Replace('\\', '/').ToLowerInvariant()));
+                var text = new StringBuilder();
+                if (folder.Exists)
                 {
-                    var text = new StringBuilder();
-                    if (key != null)
-                    {
-                        Append(key, text, 0);
-                    }
-                    return key == null ? "(missing)" : text.ToString();
+                    Append(folder, text, 0);
                 }
+                return folder.Exists ? text.ToString() : "(missing)";
             }
             catch (Exception)
             {
@@ -106,49 +108,38 @@ namespace RegistryUtils
             }
         }
 
-        private void Append(RegistryKey key, StringBuilder text, int depth)
+        private void Append(DirectoryInfo folder, StringBuilder text, int depth)
         {
-            if (RegChangeNotifyFilter.HasFlag(RegChangeNotifyFilter.Value))
+            var values = Path.Combine(folder.FullName, "values.xml");
+            if (RegChangeNotifyFilter.HasFlag(RegChangeNotifyFilter.Value) && File.Exists(values))
             {
-                foreach (var name in key.GetValueNames().OrderBy(n => n, StringComparer.Ordinal))
-                {
-                    var value = key.GetValue(name, null, RegistryValueOptions.DoNotExpandEnvironmentNames);
-                    var shown = value is byte[] bytes ? BitConverter.ToString(bytes)
-                        : value is string[] strings ? string.Join("\u0001", strings) : Convert.ToString(value);
-                    text.Append(name).Append('=').Append(shown).Append('\n');
-                }
+                text.Append(File.ReadAllText(values)).Append('\n');
             }
-            foreach (var name in key.GetSubKeyNames().OrderBy(n => n, StringComparer.Ordinal))
+            foreach (var child in folder.GetDirectories().OrderBy(d => d.Name, StringComparer.Ordinal))
             {
                 if (RegChangeNotifyFilter.HasFlag(RegChangeNotifyFilter.Key))
                 {
-                    text.Append('[').Append(name).Append("]\n");
+                    text.Append('[').Append(child.Name).Append("]\n");
                 }
                 if (depth < MaxDepth)
                 {
-                    using (var child = key.OpenSubKey(name))
-                    {
-                        if (child != null)
-                        {
-                            Append(child, text, depth + 1);
-                        }
-                    }
+                    Append(child, text, depth + 1);
                 }
                 text.Append("[..]\n");
             }
         }
 
-        private static RegistryKey BaseKey(RegistryHive hive)
+        /// <summary>Mono's folder of a hive: CurrentUser in ~/.mono/registry, the others in MONO_REGISTRY_PATH, else beside machine.config.</summary>
+        private static string HiveFolder(RegistryHive hive)
         {
-            switch (hive)
+            if (hive == RegistryHive.CurrentUser)
             {
-                case RegistryHive.ClassesRoot: return Registry.ClassesRoot;
-                case RegistryHive.CurrentUser: return Registry.CurrentUser;
-                case RegistryHive.Users: return Registry.Users;
-                case RegistryHive.CurrentConfig: return Registry.CurrentConfig;
-                case RegistryHive.PerformanceData: return Registry.PerformanceData;
-                default: return Registry.LocalMachine;
+                return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Personal), ".mono", "registry", "CurrentUser");
             }
+            var store = Environment.GetEnvironmentVariable("MONO_REGISTRY_PATH");
+            return Path.Combine(string.IsNullOrEmpty(store)
+                ? Path.Combine(Path.GetDirectoryName(System.Runtime.InteropServices.RuntimeEnvironment.SystemConfigurationFile), "..", "registry")
+                : store, hive.ToString());
         }
     }
 }
