@@ -152,6 +152,21 @@ namespace Brimerel.Agent.Service.Tests
             Http.Dispose();
         }
 
+        /// <summary>
+        /// The stand-in cloud's events of a kind (events.json), read again every 200 ms for up to 10 s until
+        /// <paramref name="done"/> holds; the stand-in cloud replaces the file by a delete and a move.
+        /// </summary>
+        public JToken[] CloudEvents(string kind, Func<JToken[], bool> done)
+        {
+            JToken[] events = { };
+            for (var i = 0; i < 50; i++, Thread.Sleep(200))
+            {
+                try { events = JArray.Parse(File.ReadAllText(Path.Combine(CloudFolder, "events.json"))).Where(e => (string)e["Kind"] == kind).ToArray(); } catch (IOException) { continue; }
+                if (done(events)) break;
+            }
+            return events;
+        }
+
         /// <summary>More environment variables of the agent process (from the next Start on).</summary>
         public System.Collections.Generic.Dictionary<string, string> Environment { get; } = new System.Collections.Generic.Dictionary<string, string>();
 

@@ -10,8 +10,7 @@ namespace Brimerel.Agent.Service.Tests
     {
         private const string Software = @"SOFTWARE\Wow6432Node\";
 
-        private static JToken[] CloudEvents(AgentProcess agent, string kind) =>
-            JArray.Parse(File.ReadAllText(Path.Combine(agent.CloudFolder, "events.json"))).Where(e => (string)e["Kind"] == kind).ToArray();
+        private static JToken[] CloudEvents(AgentProcess agent, string kind) => agent.CloudEvents(kind, events => true);
 
         [Fact]
         public void SoftwareChangesAreKeptUntilTheCloudTakesThemThenSentOnceAsAreStartAndStopRecords()

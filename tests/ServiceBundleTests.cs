@@ -126,25 +126,10 @@ namespace Brimerel.Agent.Service.Tests
         /// <summary>The statuses of a bundle that the stand-in cloud received, once the one expected is among them.</summary>
         private static string[] Statuses(AgentProcess agent, JToken history, string expected)
         {
-            for (var i = 0; i < 150; i++, Thread.Sleep(200))
-            {
-                string events;
-                try
-                {
-                    events = File.ReadAllText(Path.Combine(agent.CloudFolder, "events.json"));
-                }
-                catch (IOException)
-                {
-                    continue; // the stand-in cloud replaces the file by a delete and a move
-                }
-                var statuses = JArray.Parse(events).Where(e => (string)e["Kind"] == "ServiceBundleExecutionStatus").Select(e => e["Data"])
-                    .Where(e => (string)e["RequestId"] == (string)history["requestId"] && (string)e["FileName"] == (string)history["serviceBundleName"]).ToArray();
-                if (statuses.Any(e => (string)e["Status"] == expected))
-                {
-                    return statuses.Select(e => (string)e["Status"] + " " + e["ErrorMessage"]).ToArray();
-                }
-            }
-            throw new TimeoutException("No " + expected + " status in the cloud. Output:\n" + agent.Output);
+            Func<JToken[], JToken[]> ofBundle = events => events.Select(e => e["Data"])
+                .Where(e => (string)e["RequestId"] == (string)history["requestId"] && (string)e["FileName"] == (string)history["serviceBundleName"]).ToArray();
+            return ofBundle(agent.CloudEvents("ServiceBundleExecutionStatus", events => ofBundle(events).Any(e => (string)e["Status"] == expected)))
+                .Select(e => (string)e["Status"] + " " + e["ErrorMessage"]).ToArray();
         }
 
         private static void WriteLog(AgentProcess agent, string name, byte[] content, DateTime written)

@@ -13,16 +13,7 @@ namespace Brimerel.Agent.Service.Tests
         private const string Plain = "agent/inst/tng/events/";
         private const string Secure = "agent/secure/inst/tng/events/";
 
-        private static JToken[] CloudEvents(AgentProcess agent, string kind, int count)
-        {
-            JToken[] events = { };
-            for (var i = 0; i < 50 && events.Length < count; i++)
-            {
-                System.Threading.Thread.Sleep(200);
-                try { events = JArray.Parse(File.ReadAllText(Path.Combine(agent.CloudFolder, "events.json"))).Where(e => (string)e["Kind"] == kind).ToArray(); } catch (IOException) { }
-            }
-            return events;
-        }
+        private static JToken[] CloudEvents(AgentProcess agent, string kind, int count) => agent.CloudEvents(kind, events => events.Length >= count);
 
         private static object Signature(string id) => new { Data = new { SignatureId = id, Meaning = "Approved" }, Secret = "s-" + id };
 
