@@ -19,9 +19,11 @@ namespace Brimerel.Agent.Service.Tests
             {
                 agent.SetRegistryValue(Software + @"Brimerel Scientific\Installed Version Info\TraceFinder\5.1", "Install Date", "20261201");
                 agent.SetRegistryValue(Software + @"Brimerel\mzVault", "Version", "2.3");
+                agent.SetRegistryValue(Software + @"Brimerel\Chromeleon", "Version", "6.8"); // an older Chromeleon, no "7" subkey
+                Directory.CreateDirectory(Path.Combine(agent.Folder, "registry/LocalMachine/software/wow6432node/brimerel/Chromeleon")); // listed as Windows names it
                 agent.Start();
                 agent.Register(); // with Almanac off, the cloud takes no events
-                agent.WaitForOutput("Previously installed software detected. Number of changes detected: 2", TimeSpan.FromSeconds(30));
+                agent.WaitForOutput("Previously installed software detected. Number of changes detected: 3", TimeSpan.FromSeconds(30));
                 agent.SetRegistryValue(Software + @"Brimerel\mzVault", "Version", "2.4"); // seen by the registry watcher
                 agent.SetRegistryValue(Software + @"Brimerel Scientific\Installed Version Info\Freestyle\1.8", "Install Date", "20261205");
                 agent.WaitForOutput("New installed software detected. Number of changes detected: 2", TimeSpan.FromSeconds(120));
@@ -31,7 +33,7 @@ namespace Brimerel.Agent.Service.Tests
                 var software = CloudEvents(agent, "InstrumentEvent.SoftwareAndMetadata").Select(e => e["Data"]["DetailSoftwareChangeEvent"]).ToArray();
                 Assert.Equal(2, software.Length);
                 Assert.True((bool)software[0]["FirstTimeDetectingSoftware"]);
-                Assert.Equal(new[] { "tracefinder 5.1", "mzvault 2.3" }, software[0]["SoftwareChangeDetails"].Select(d => (string)d["SoftwareDisplay"]));
+                Assert.Equal(new[] { "chromeleon 6.8", "mzvault 2.3", "tracefinder 5.1" }, software[0]["SoftwareChangeDetails"].Select(d => (string)d["SoftwareDisplay"]).OrderBy(d => d));
                 Assert.Equal(new[] { "freestyle 1.8", "mzvault 2.4" }, software[1]["SoftwareChangeDetails"].Select(d => (string)d["SoftwareDisplay"]).OrderBy(d => d));
 
                 agent.Start();

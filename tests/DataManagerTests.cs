@@ -144,6 +144,7 @@ namespace Brimerel.Agent.Service.Tests
                     {
                         var context = server.GetContext();
                         if (context.Request.HttpMethod == "PUT") context.Request.InputStream.CopyTo(stored);
+                        else if (context.Request.Url.AbsolutePath.EndsWith("none.pdf")) context.Response.StatusCode = 404;
                         else context.Response.OutputStream.Write(stored.ToArray(), 0, (int)stored.Length);
                         context.Response.Close();
                     }
@@ -156,6 +157,9 @@ namespace Brimerel.Agent.Service.Tests
                 var copy = Path.Combine(agent.Folder, "copy.pdf");
                 Assert.True((bool)agent.PostJson("agent/filetransfer/download", new { PresignedUrl = url, DownloadPath = copy }));
                 Assert.Equal(stored.ToArray(), File.ReadAllBytes(copy));
+                var notFound = agent.Post("agent/filetransfer/download", new { PresignedUrl = url.Replace("report.pdf", "none.pdf"), DownloadPath = copy + ".none" });
+                Assert.Equal(HttpStatusCode.BadRequest, notFound.StatusCode);
+                Assert.False(File.Exists(copy + ".none"));
                 var missing = agent.Post("agent/filetransfer/upload", new { FullFilePath = file + ".missing", SecureUrl = url });
                 Assert.Equal(HttpStatusCode.BadRequest, missing.StatusCode);
                 Assert.Contains("report.pdf.missing", missing.Content.ReadAsStringAsync().Result);

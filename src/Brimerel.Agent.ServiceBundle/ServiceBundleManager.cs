@@ -308,7 +308,7 @@ namespace Brimerel.Agent.ServiceBundle
                     Directory.Delete(folder, true);
                 }
             }
-            catch (IOException)
+            catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException)
             {
             }
         }

@@ -99,7 +99,7 @@ namespace Brimerel.Agent.Service.Logic
                             {
                                 using (var version = chromeSw.OpenSubKey("7"))
                                 {
-                                    var coreComponents = version.OpenSubKey("Core Components");
+                                    var coreComponents = version?.OpenSubKey("Core Components");
                                     if (coreComponents != null)
                                     {
                                         var major = coreComponents.GetValue("ProductVersion");

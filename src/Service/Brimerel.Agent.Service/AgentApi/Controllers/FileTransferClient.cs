@@ -13,6 +13,7 @@ namespace Brimerel.Agent.Service.AgentApi.Controllers
       using (var client = new HttpClient())
       {
         var getResponse = await client.GetAsync(inUrl);
+        getResponse.EnsureSuccessStatusCode();
         return getResponse.Content.ReadAsStreamAsync().Result;
       }
     }
