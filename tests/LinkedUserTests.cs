@@ -78,7 +78,7 @@ namespace Brimerel.Agent.Service.Tests
             {
                 Link(agent, "user@example.com", "user-pass");
                 agent.PostJson(U + "switchactiveuser", "user@example.com");
-                Assert.Equal("user@example.com", (string)agent.GetJson(U + "activetfcuser")["activeSysadexUserName"]);
+                Assert.Equal("user@example.com", (string)agent.GetJson(U + "activetfcuser")["activeTfcUserName"]);
                 Assert.Equal("Uma", (string)agent.GetJson(U + "activeuserdetailsfromtfc")["firstName"]);
 
                 Assert.True((bool)agent.PostJson(U + "updateLoggedInActiveUser/" + B("admin@example.com")));

@@ -2,7 +2,7 @@ using System;
 using Brimerel.Agent.Service.Contracts;
 using Brimerel.Agent.Service.Contracts.DeviceConnect;
 using Brimerel.Agent.Service.Model.Util;
-using Brimerel.Sysadex.Device.Sdk;
+using Brimerel.Tfc.Device.Sdk;
 
 namespace Brimerel.Agent.DeviceConnect
 {

@@ -34,7 +34,7 @@ namespace Brimerel.Agent.ServiceBundle
 
         public void GenerateServiceBundleRequest(RequestSupportParams args)
         {
-            var requestId = _serviceBundleManager.GenerateLocalCopy(args, ICAgentSettingsInstance.ActiveSysadexUsername, ICAgentSettingsInstance.ActiveSysadexPrincipalId);
+            var requestId = _serviceBundleManager.GenerateLocalCopy(args, ICAgentSettingsInstance.ActiveTfcUsername, ICAgentSettingsInstance.ActiveTfcPrincipalId);
             _progressNotifier.RaiseNotifyLogOnly(EventSource, $"Local copy service bundle requested for {args.InstrumentSerialNumber}, request id {requestId}");
         }
 
@@ -54,8 +54,8 @@ namespace Brimerel.Agent.ServiceBundle
             var history = _historyManager.GetServiceBundleHistories().FirstOrDefault(h =>
                 string.Equals(h.ServiceBundleFullPath, fullPath, StringComparison.OrdinalIgnoreCase));
             var requestId = history?.RequestId ?? Guid.NewGuid().ToString("N");
-            var userName = ICAgentSettingsInstance.ActiveSysadexUsername ?? history?.RequestedBy;
-            var principalId = ICAgentSettingsInstance.ActiveSysadexPrincipalId ?? history?.RequestedByPrincipalId;
+            var userName = ICAgentSettingsInstance.ActiveTfcUsername ?? history?.RequestedBy;
+            var principalId = ICAgentSettingsInstance.ActiveTfcPrincipalId ?? history?.RequestedByPrincipalId;
             _historyManager.InsertOrUpdateServiceBundleHistory(requestId, serviceBundleName, fullPath, ServiceBundleState.Pending,
                 ShareWithServiceType.Almanac, history?.RequestedBy ?? userName, history?.RequestedByPrincipalId ?? principalId,
                 history?.RequestTargetDay, history?.TargettedDate ?? 0d, history?.MsSerialNumber, false, null);

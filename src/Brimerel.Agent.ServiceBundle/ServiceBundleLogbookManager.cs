@@ -54,7 +54,7 @@ namespace Brimerel.Agent.ServiceBundle
             {
                 var userName = uploadData?.ServiceBundleRequestedByUserName;
                 var logbookEvent = new AddInstrumentEvent(EventCategory.Agent, userName,
-                    userName == ICAgentSettingsInstance.ActiveSysadexUsername ? ICAgentSettingsInstance.ActiveSysadexPrincipalId : null)
+                    userName == ICAgentSettingsInstance.ActiveTfcUsername ? ICAgentSettingsInstance.ActiveTfcPrincipalId : null)
                 {
                     EventTimestamp = UnixTimeUtil.UnixTimeNow(),
                     EventValue = $"{(isError ? "Error" : "Info")}: {type} service bundle: {message}"

@@ -78,8 +78,8 @@ namespace Brimerel.Agent.ServiceBundle
         public void GenerateServiceBundleRequest(ServiceBundleArgs args, string currentUserName, string activeUserPrincipalId, RequestSupportParams requestSupport)
         {
             var day = ParseDay(args?.RequestTargetDay);
-            var userName = string.IsNullOrWhiteSpace(currentUserName) ? ICAgentSettingsInstance.ActiveSysadexUsername : currentUserName;
-            var principalId = string.IsNullOrWhiteSpace(activeUserPrincipalId) ? ICAgentSettingsInstance.ActiveSysadexPrincipalId : activeUserPrincipalId;
+            var userName = string.IsNullOrWhiteSpace(currentUserName) ? ICAgentSettingsInstance.ActiveTfcUsername : currentUserName;
+            var principalId = string.IsNullOrWhiteSpace(activeUserPrincipalId) ? ICAgentSettingsInstance.ActiveTfcPrincipalId : activeUserPrincipalId;
             Task.Run(() => Generate(day, userName, principalId, requestSupport, false));
         }
 

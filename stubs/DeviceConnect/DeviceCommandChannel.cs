@@ -1,4 +1,4 @@
-// Stand-in for the Device Connect MQTT channel of the device SDK (Brimerel.Sysadex.Device.Sdk): the subscription on
+// Stand-in for the Device Connect MQTT channel of the device SDK (Brimerel.Tfc.Device.Sdk): the subscription on
 // which the cloud sends remote commands to a device. The real channel is an MQTT connection; this one polls the
 // stand-in cloud's remotecommands.json on a timer (commands queued by the stand-in cloud or written there by a user:
 // [{"DeviceId": "<id or empty>", "Command": "Rename"|"Disconnect"|"LinkAdminUser", "Args": {"NewName": "...",
@@ -8,7 +8,7 @@ using System.Collections.Generic;
 using System.Threading;
 using Brimerel.AgentApiClient;
 
-namespace Brimerel.Sysadex.Device.Sdk
+namespace Brimerel.Tfc.Device.Sdk
 {
     public class DeviceCommand
     {

@@ -1,4 +1,4 @@
-// Stand-in for the native-app authentication SDK (Tfc.Naa.Sdk.Model, Sysadex.Naa.Sdk.Client; not available here):
+// Stand-in for the native-app authentication SDK (Tfc.Naa.Sdk.Model, Tfc.Naa.Sdk.Client; not available here):
 // an OAuth authorization-code client (with PKCE) of the sign-in service, which is itself a stand-in
 // (NaaSignInService.cs) that signs in the accounts of the stand-in cloud.
 using System;
@@ -30,7 +30,7 @@ namespace Tfc.Naa.Sdk.Model
     }
 }
 
-namespace Sysadex.Naa.Sdk.Client
+namespace Tfc.Naa.Sdk.Client
 {
     public interface INAAClientBase
     {

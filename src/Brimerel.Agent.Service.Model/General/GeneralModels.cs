@@ -40,11 +40,11 @@ namespace Brimerel.Agent.Service.Model.General
         public const int Ready = 0;
     }
 
-    public class ActiveSysadexUser
+    public class ActiveTfcUser
     {
-        public string ActiveSysadexUserName { get; set; }
+        public string ActiveTfcUserName { get; set; }
 
-        public string ActiveSysadexPrincipalId { get; set; }
+        public string ActiveTfcPrincipalId { get; set; }
     }
 
     public class HostClientInfo

@@ -20,24 +20,10 @@ namespace Brimerel.Agent.Service.Model.Util
         public static ICAgentInstSettings InstSettings { get; set; }
 
         /// <summary>User name of the active linked user.</summary>
-        public static string ActiveSysadexUsername { get; set; }
+        public static string ActiveTfcUsername { get; set; }
 
         /// <summary>Principal id of the active linked user.</summary>
-        public static string ActiveSysadexPrincipalId { get; set; }
-
-        /// <summary>Same value as <see cref="ActiveSysadexUsername"/> (older name).</summary>
-        public static string ActiveTfcUsername
-        {
-            get { return ActiveSysadexUsername; }
-            set { ActiveSysadexUsername = value; }
-        }
-
-        /// <summary>Same value as <see cref="ActiveSysadexPrincipalId"/> (older name).</summary>
-        public static string ActiveTfcPrincipalId
-        {
-            get { return ActiveSysadexPrincipalId; }
-            set { ActiveSysadexPrincipalId = value; }
-        }
+        public static string ActiveTfcPrincipalId { get; set; }
 
         public static bool IsFoundationInstalled { get; set; }
 
@@ -133,9 +119,6 @@ namespace Brimerel.Agent.Service.Model.Util
         /// client is the Device Connect flavour (GwClientFactory compares the name with "DEVICECONNECT").
         /// </summary>
         public static TfcInstrumentPlatform TfcPlatform { get; } = TfcInstrumentPlatform.DEVICECONNECT;
-
-        /// <summary>Same switch as <see cref="TfcPlatform"/> (older name).</summary>
-        public static TfcInstrumentPlatform SysadexPlatform => TfcPlatform;
     }
 
     /// <summary>Folders of the agent.</summary>

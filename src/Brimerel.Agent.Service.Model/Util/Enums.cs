@@ -1,9 +1,9 @@
 namespace Brimerel.Agent.Service.Model.Util
 {
     /// <summary>
-    /// Cloud environment of the agent (app setting "TfcEnvironment"). The code uses three vocabularies
-    /// for it (the registration widget's names, the on-premise names and the DEV/TEST client names);
-    /// all are members here. Not_Set (0) means "no environment".
+    /// Cloud environment of the agent (app setting "TfcEnvironment"). The code uses four vocabularies
+    /// for it (the registration widget's names, the on-premise names, the DEV/TEST client names and the
+    /// native-app sign-in environments); all are members here. Not_Set (0) means "no environment".
     /// </summary>
     public enum TfcEnvironmentType
     {
@@ -24,12 +24,17 @@ namespace Brimerel.Agent.Service.Model.Util
         IntegratedPacs,
         DEV,
         TEST,
-        SIM
+        SIM,
+        Local,
+        Aws_Qa,
+        Aws_Qa_Auto1,
+        Aws_Qa_Auto2,
+        Aws_Staging,
+        Aws_Production
     }
 
     /// <summary>
-    /// The device platform of the agent: the value of <see cref="FeatureToggle.TfcPlatform"/> (alias
-    /// <see cref="FeatureToggle.SysadexPlatform"/>) and the key of the Func&lt;TfcInstrumentPlatform, ...&gt;
+    /// The device platform of the agent: the value of <see cref="FeatureToggle.TfcPlatform"/> and the key of the Func&lt;TfcInstrumentPlatform, ...&gt;
     /// factories of the web-internal managers.
     /// </summary>
     public enum TfcInstrumentPlatform

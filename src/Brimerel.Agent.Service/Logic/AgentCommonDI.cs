@@ -1,5 +1,5 @@
 using Autofac;
-using Brimerel.Sysadex.Device.Sdk;
+using Brimerel.Tfc.Device.Sdk;
 
 namespace Brimerel.Agent.Service.Logic
 {

@@ -1,6 +1,6 @@
 using Autofac;
 using System;
-using Sysadex.Naa.Sdk.Client;
+using Tfc.Naa.Sdk.Client;
 using brimerel.Agent.Service.AgentUpdater;
 using Brimerel.Agent.CheckForUpdates.Logic;
 using Brimerel.Agent.DeviceConnect;
@@ -42,7 +42,7 @@ namespace Brimerel.Agent.Service.Logic
             builder.RegisterType<ZipFileManager>().As<IZipFileManager>().SingleInstance();
             builder.RegisterType<DriveManager>().As<IDriveManager>().SingleInstance();
             builder.RegisterType<GwClientFactory>()
-                    .WithParameter("clientType", FeatureToggle.SysadexPlatform.ToString())
+                    .WithParameter("clientType", FeatureToggle.TfcPlatform.ToString())
                     .As<IGwClientFactory>().SingleInstance();
             builder.RegisterType<DIClientFactory>()
                     .WithParameter("baseUrl", System.Configuration.ConfigurationManager.AppSettings["TNGUrl"])

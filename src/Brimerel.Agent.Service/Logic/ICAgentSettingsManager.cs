@@ -26,14 +26,14 @@ namespace Brimerel.Agent.Service.Logic
             var activeUser = this._localAgentDb.LinkedUserDal.GetActiveUser();
             if (activeUser == null)
             {
-                ICAgentSettingsInstance.ActiveSysadexUsername = null;
-                ICAgentSettingsInstance.ActiveSysadexPrincipalId = null;
+                ICAgentSettingsInstance.ActiveTfcUsername = null;
+                ICAgentSettingsInstance.ActiveTfcPrincipalId = null;
                 ICAgentSettingsInstance.UserSettings = ICAgentUserSettings.Default();
             }
             else
             {
-                ICAgentSettingsInstance.ActiveSysadexUsername = activeUser.UserName;
-                ICAgentSettingsInstance.ActiveSysadexPrincipalId = activeUser.PrincipalId;
+                ICAgentSettingsInstance.ActiveTfcUsername = activeUser.UserName;
+                ICAgentSettingsInstance.ActiveTfcPrincipalId = activeUser.PrincipalId;
                 ICAgentSettingsInstance.UserSettings = this._localAgentDb.UserSettingsDal.Load(activeUser.UserName);
             }
         }
@@ -46,15 +46,15 @@ namespace Brimerel.Agent.Service.Logic
         public void SwitchActiveUser(string userName)
         {
             var principalId = this._localAgentDb.LinkedUserDal.UpdateActiveUser(userName);
-            ICAgentSettingsInstance.ActiveSysadexUsername = userName;
-            ICAgentSettingsInstance.ActiveSysadexPrincipalId = principalId;
+            ICAgentSettingsInstance.ActiveTfcUsername = userName;
+            ICAgentSettingsInstance.ActiveTfcPrincipalId = principalId;
             ICAgentSettingsInstance.UserSettings = this._localAgentDb.UserSettingsDal.Load(userName);
         }
 
         public void SetNoActiveUserOnUnregister()
         {
-            ICAgentSettingsInstance.ActiveSysadexUsername = null;
-            ICAgentSettingsInstance.ActiveSysadexPrincipalId = null;
+            ICAgentSettingsInstance.ActiveTfcUsername = null;
+            ICAgentSettingsInstance.ActiveTfcPrincipalId = null;
             this._localAgentDb.UserSettingsDal.DeleteSettingsforAllUsers();
             this._localAgentDb.LinkedUserDal.DeleteAll();
             ICAgentSettingsInstance.UserSettings = ICAgentUserSettings.Default();

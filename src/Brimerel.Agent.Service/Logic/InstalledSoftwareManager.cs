@@ -312,7 +312,7 @@ namespace Brimerel.Agent.Service.Logic
             if (listOfChanges.Count > 0)
             {
                 // got a software change, capture it as an instrument event to the cloud
-                var e = new AddInstrumentEvent(EventCategory.SoftwareAndMetadata, ICAgentSettingsInstance.ActiveSysadexUsername, ICAgentSettingsInstance.ActiveSysadexPrincipalId)
+                var e = new AddInstrumentEvent(EventCategory.SoftwareAndMetadata, ICAgentSettingsInstance.ActiveTfcUsername, ICAgentSettingsInstance.ActiveTfcPrincipalId)
                 {
                     DetailSoftwareChangeEvent = new DetailSoftwareChangeEvent
                                                    {

@@ -49,7 +49,7 @@ namespace Brimerel.Agent.Service.Logic
             {
                 throw new FileNotFoundException("File or folder not found: " + missing, missing);
             }
-            if (string.IsNullOrWhiteSpace(ICAgentSettingsInstance.ActiveSysadexUsername))
+            if (string.IsNullOrWhiteSpace(ICAgentSettingsInstance.ActiveTfcUsername))
             {
                 throw new InvalidOperationException("No active user to share the files as");
             }
@@ -65,10 +65,10 @@ namespace Brimerel.Agent.Service.Logic
                 UploadData = JsonConvert.SerializeObject(new UploadData
                 {
                     ShareWithServiceType = ShareWithServiceTypeShareFiles,
-                    ServiceBundleRequestedByUserName = ICAgentSettingsInstance.ActiveSysadexUsername
+                    ServiceBundleRequestedByUserName = ICAgentSettingsInstance.ActiveTfcUsername
                 }),
-                RequestedByUsername = ICAgentSettingsInstance.ActiveSysadexUsername,
-                RequestedByPrincipalId = ICAgentSettingsInstance.ActiveSysadexPrincipalId,
+                RequestedByUsername = ICAgentSettingsInstance.ActiveTfcUsername,
+                RequestedByPrincipalId = ICAgentSettingsInstance.ActiveTfcPrincipalId,
                 UploadTarget = UploadTarget.Personal,
                 IsServiceUpload = true
             });

@@ -256,17 +256,17 @@ namespace Brimerel.Agent.Service.AgentApi.Controllers
 
         [HttpGet]
         [Route("activetfcuser")]
-        public IHttpActionResult GetActiveSysadexUser()
+        public IHttpActionResult GetActiveTfcUser()
         {
-            var user = new ActiveSysadexUser()
+            var user = new ActiveTfcUser()
             {
-                ActiveSysadexUserName = ICAgentSettingsInstance.ActiveSysadexUsername,
-                ActiveSysadexPrincipalId = ICAgentSettingsInstance.ActiveSysadexPrincipalId
+                ActiveTfcUserName = ICAgentSettingsInstance.ActiveTfcUsername,
+                ActiveTfcPrincipalId = ICAgentSettingsInstance.ActiveTfcPrincipalId
             };
 
             if (user == null)
             {
-                return BadRequest("ActiveSysadexUser is null");
+                return BadRequest("ActiveTfcUser is null");
             }
 
             return Ok(user);
@@ -274,12 +274,12 @@ namespace Brimerel.Agent.Service.AgentApi.Controllers
 
         [HttpGet]
         [Route("activetfcuserfull")]
-        public IHttpActionResult GetActiveSysadexUserFull()
+        public IHttpActionResult GetActiveTfcUserFull()
         {
             var fullUser = _localAgentDb.LinkedUserDal.GetActiveUser();
             if (fullUser == null)
             {
-                return BadRequest("ActiveSysadexUserFull is null");
+                return BadRequest("ActiveTfcUserFull is null");
             }
 
             return Ok(fullUser);
@@ -317,7 +317,7 @@ namespace Brimerel.Agent.Service.AgentApi.Controllers
         [ExcludeFromCodeCoverage]
         [HttpGet]
         [Route("activeuserdetailsfromtfc")]
-        public IHttpActionResult GetActiveUserDetailsFromSysadex()
+        public IHttpActionResult GetActiveUserDetailsFromTfc()
         {
             try
             {

@@ -97,8 +97,8 @@ namespace Brimerel.Agent.Service.Logic.FileUpload
                     SourceFullFilePath = request.SourceFullFilePath,
                     CloudSubFolder = request.CloudSubFolder,
                     Metadata = metaDataJson,
-                    RequestedByUsername = ICAgentSettingsInstance.ActiveSysadexUsername,
-                    RequestedByPrincipalId = ICAgentSettingsInstance.ActiveSysadexPrincipalId,
+                    RequestedByUsername = ICAgentSettingsInstance.ActiveTfcUsername,
+                    RequestedByPrincipalId = ICAgentSettingsInstance.ActiveTfcPrincipalId,
                     UploadTarget = request.UploadTarget,
                     UploadData = uploadDataJson
                 };
@@ -135,8 +135,8 @@ namespace Brimerel.Agent.Service.Logic.FileUpload
             AdaptUserNameInstrumentToken nameInstrumentToken = new AdaptUserNameInstrumentToken();
             nameInstrumentToken.MasterToken = ICAgentSettingsInstance.Token.MasterTokenUnencrypted;
             nameInstrumentToken.DeviceId = ICAgentSettingsInstance.Token.DeviceId;
-            nameInstrumentToken.Username = ICAgentSettingsInstance.ActiveSysadexUsername;
-            nameInstrumentToken.UserPrincipalId = ICAgentSettingsInstance.ActiveSysadexPrincipalId;
+            nameInstrumentToken.Username = ICAgentSettingsInstance.ActiveTfcUsername;
+            nameInstrumentToken.UserPrincipalId = ICAgentSettingsInstance.ActiveTfcPrincipalId;
             var userName = _localAgentDb.LinkedUserDal.GetActiveUser()?.UserName;
             if (string.IsNullOrEmpty(ICAgentSettingsInstance.UserSettings.CloudBaseFolderAssetId))
             {
@@ -159,7 +159,7 @@ namespace Brimerel.Agent.Service.Logic.FileUpload
 
             ICAgentSettingsInstance.UserSettings.CloudBaseFolderAssetId = cloudBaseFolderId;
             ICAgentSettingsInstance.UserSettings.CloudBaseFolderName = DefaultBaseFolderName;
-            _localAgentDb.UserSettingsDal.Update(ICAgentSettingsInstance.ActiveSysadexUsername,
+            _localAgentDb.UserSettingsDal.Update(ICAgentSettingsInstance.ActiveTfcUsername,
                 ICAgentSettingsInstance.UserSettings);
         }
 
@@ -168,8 +168,8 @@ namespace Brimerel.Agent.Service.Logic.FileUpload
             if (!ICAgentSettingsInstance.HasToken())
                 throw new Exception("Unable to queue up files for upload because instrument is not registered.");
 
-            if (string.IsNullOrWhiteSpace(ICAgentSettingsInstance.ActiveSysadexUsername))
-                throw new Exception("Unable to queue up files for upload because ActiveSysadexUsername is null");
+            if (string.IsNullOrWhiteSpace(ICAgentSettingsInstance.ActiveTfcUsername))
+                throw new Exception("Unable to queue up files for upload because ActiveTfcUsername is null");
             
             if (!ICAgentSettingsInstance.HasToken())
                 throw new Exception("Unable to queue up files for upload because instrument token is null");

@@ -1,4 +1,5 @@
 using System;
+using Brimerel.Agent.Service.Model.Util;
 using Brimerel.ICSCommon.ApiClient;
 
 namespace Brimerel.Agent.Service.Logic.NAA
@@ -12,28 +13,28 @@ namespace Brimerel.Agent.Service.Logic.NAA
             _nativeAppAuthenticationManager = nativeAppAuthenticationManager;
         }
 
-        public void Initialize(string sysadexEnvironment)
+        public void Initialize(string tfcEnvironment)
         {
-            switch ((SysadexEnvironmentType?)Enum.Parse(typeof(SysadexEnvironmentType), sysadexEnvironment))
+            switch ((TfcEnvironmentType?)Enum.Parse(typeof(TfcEnvironmentType), tfcEnvironment))
             {
-                case default(SysadexEnvironmentType):
-                case SysadexEnvironmentType.Local:
-                case SysadexEnvironmentType.Aws_Qa_Auto1:
-                    NAAApiCredentials.Initialize(SysadexEnvironmentType.Local.ToString());
-                    _nativeAppAuthenticationManager.SetNAAClient(SysadexEnvironmentType.Local.ToString());
+                case default(TfcEnvironmentType):
+                case TfcEnvironmentType.Local:
+                case TfcEnvironmentType.Aws_Qa_Auto1:
+                    NAAApiCredentials.Initialize(TfcEnvironmentType.Local.ToString());
+                    _nativeAppAuthenticationManager.SetNAAClient(TfcEnvironmentType.Local.ToString());
                     break;
-                case SysadexEnvironmentType.Aws_Qa:
-                case SysadexEnvironmentType.Aws_Qa_Auto2:
-                    NAAApiCredentials.Initialize(SysadexEnvironmentType.Aws_Qa.ToString());
-                    _nativeAppAuthenticationManager.SetNAAClient(SysadexEnvironmentType.Aws_Qa.ToString());
+                case TfcEnvironmentType.Aws_Qa:
+                case TfcEnvironmentType.Aws_Qa_Auto2:
+                    NAAApiCredentials.Initialize(TfcEnvironmentType.Aws_Qa.ToString());
+                    _nativeAppAuthenticationManager.SetNAAClient(TfcEnvironmentType.Aws_Qa.ToString());
                     break;
-                case SysadexEnvironmentType.Aws_Staging:
-                    NAAApiCredentials.Initialize(SysadexEnvironmentType.Aws_Staging.ToString());
-                    _nativeAppAuthenticationManager.SetNAAClient(SysadexEnvironmentType.Aws_Staging.ToString());
+                case TfcEnvironmentType.Aws_Staging:
+                    NAAApiCredentials.Initialize(TfcEnvironmentType.Aws_Staging.ToString());
+                    _nativeAppAuthenticationManager.SetNAAClient(TfcEnvironmentType.Aws_Staging.ToString());
                     break;
-                case SysadexEnvironmentType.Aws_Production:
-                    NAAApiCredentials.Initialize(SysadexEnvironmentType.Aws_Production.ToString());
-                    _nativeAppAuthenticationManager.SetNAAClient(SysadexEnvironmentType.Aws_Production.ToString());
+                case TfcEnvironmentType.Aws_Production:
+                    NAAApiCredentials.Initialize(TfcEnvironmentType.Aws_Production.ToString());
+                    _nativeAppAuthenticationManager.SetNAAClient(TfcEnvironmentType.Aws_Production.ToString());
                     break;
             }
         }

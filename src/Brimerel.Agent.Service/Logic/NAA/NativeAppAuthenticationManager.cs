@@ -10,7 +10,7 @@ using Brimerel.Agent.Service.Util;
 using Brimerel.Agent.Service.WindowsDesktop;
 using Brimerel.ICSCommon.ApiClient;
 using Microsoft.Win32;
-using Sysadex.Naa.Sdk.Client;
+using Tfc.Naa.Sdk.Client;
 using Tfc.Naa.Sdk.Model;
 
 namespace Brimerel.Agent.Service.Logic.NAA

@@ -84,7 +84,7 @@ namespace Brimerel.Agent.Service.Logic.RequestSupport
                 ContactPhone = args.ContactPhone,
                 IncidentDate = args.IncidentDate,
                 RequestTime = DateTime.UtcNow,
-                RequestedBy = ICAgentSettingsInstance.ActiveSysadexUsername,
+                RequestedBy = ICAgentSettingsInstance.ActiveTfcUsername,
                 IsOpen = true
             });
             if (!created.IsSuccess || created.Result == null)
@@ -96,7 +96,7 @@ namespace Brimerel.Agent.Service.Logic.RequestSupport
             _progressNotifier.RaiseNotify(EventSource, $"Support ticket # {created.Result.TicketId} opened for {args.InstrumentSerialNumber}", ProgressNotifyColor.Success);
             _serviceBundleManager.GenerateServiceBundleRequest(
                 new ServiceBundleArgs { RequestTargetDay = args.IncidentDate.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture) },
-                ICAgentSettingsInstance.ActiveSysadexUsername, ICAgentSettingsInstance.ActiveSysadexPrincipalId, args);
+                ICAgentSettingsInstance.ActiveTfcUsername, ICAgentSettingsInstance.ActiveTfcPrincipalId, args);
             return true;
         }
 
