@@ -4,7 +4,7 @@ using System.Threading;
 using Brimerel.Agent.Service.Contracts;
 using Brimerel.Agent.Service.Logic;
 
-namespace brimerel.Agent.Service.AgentUpdater
+namespace Brimerel.Agent.Service.AgentUpdater
 {
     /// <summary>
     /// Runs the automatic upgrade check (IAgentServiceUpgradeManager.CheckForUpgrade) periodically: first after

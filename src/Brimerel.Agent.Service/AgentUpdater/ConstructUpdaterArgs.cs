@@ -2,7 +2,7 @@ using System.Diagnostics;
 using Brimerel.Agent.CheckForUpdates.Logic;
 using Brimerel.Agent.Service.Model.Util;
 
-namespace brimerel.Agent.Service.AgentUpdater
+namespace Brimerel.Agent.Service.AgentUpdater
 {
     /// <summary>
     /// Builds the updater's arguments for this agent: its environment and version, and the installer's command line

@@ -1,4 +1,4 @@
-namespace brimerel.Agent.Service.AgentUpdater
+namespace Brimerel.Agent.Service.AgentUpdater
 {
     /// <summary>
     /// To check for upgrades available.

@@ -1,7 +1,6 @@
 using Autofac;
 using System;
 using Tfc.Naa.Sdk.Client;
-using brimerel.Agent.Service.AgentUpdater;
 using Brimerel.Agent.CheckForUpdates.Logic;
 using Brimerel.Agent.DeviceConnect;
 using Brimerel.Agent.InstrumentConfigReporter.ChromeleonManager;

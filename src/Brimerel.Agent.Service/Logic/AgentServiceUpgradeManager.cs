@@ -3,7 +3,7 @@ using Newtonsoft.Json;
 using Brimerel.Adapt.BaseModel;
 using Brimerel.Agent.CheckForUpdates;
 using Brimerel.Agent.CheckForUpdates.Logic;
-using brimerel.Agent.Service.AgentUpdater;
+using Brimerel.Agent.Service.AgentUpdater;
 using Brimerel.Agent.Service.Contracts;
 using Brimerel.Agent.Service.Contracts.SqLite;
 using Brimerel.Agent.Service.Model.SqliteModel;

@@ -26,7 +26,7 @@ using Brimerel.Agent.ServiceBundle;
 using Brimerel.ICSCommon.Model.Basic;
 using Brimerel.ICSCommon.Model.Inst;
 using Brimerel.AgentApiClient;
-using brimerel.Agent.Service.AgentUpdater;
+using Brimerel.Agent.Service.AgentUpdater;
 // ReSharper disable All
 
 namespace Brimerel.Agent.Service.Startup

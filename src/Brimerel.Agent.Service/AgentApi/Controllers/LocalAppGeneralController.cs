@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics.CodeAnalysis;
 using System.Web.Http;
-using brimerel.Agent.Service.AgentUpdater;
+using Brimerel.Agent.Service.AgentUpdater;
 using Brimerel.Agent.Service.AgentApi.Filters;
 using Brimerel.Agent.Service.Contracts;
 using Brimerel.Agent.Service.Contracts.Logic;
