@@ -146,7 +146,6 @@ namespace Brimerel.Agent.Service.Contracts
         void MigrateIconTokenToAdaptFailedSoUnregister();
     }
 
-    // Registered in AgentLogicDI; no member is reached through them.
     public interface IPathManager
     {
         string AgentRootFolder { get; }

@@ -1,15 +1,10 @@
-// Namespaces that first-commit files import with `using` but take no type from: each needs one type to exist.
+// Namespaces that files import with `using` but take no type from: each needs one type to exist.
 namespace Brimerel.Agent.Service.ApiRequestCache
 {
     internal static class NamespaceAnchor { }
 }
 
 namespace Brimerel.Agent.Service.Autofac
-{
-    internal static class NamespaceAnchor { }
-}
-
-namespace Brimerel.Agent.Service.Constants
 {
     internal static class NamespaceAnchor { }
 }

@@ -25,7 +25,6 @@ namespace Brimerel.Agent.Service.Contracts.ServiceBundle
 
     public interface IServiceBundleHistoryManager
     {
-        // Callers pass targettedDate (9th) and failedReason (12th) by name: keep these names and positions.
         void InsertOrUpdateServiceBundleHistory(string requestId, string serviceBundleName, string serviceBundleFullPath,
             ServiceBundleState state, ShareWithServiceType type, string requestedBy, string requestedByPrincipalId,
             string requestTargetDay, double targettedDate, string msSerialNumber, bool isUploaded, string failedReason);

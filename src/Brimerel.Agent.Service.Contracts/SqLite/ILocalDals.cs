@@ -24,9 +24,9 @@ namespace Brimerel.Agent.Service.Contracts.SqLite
         void EncryptAndInsert(LocalInstrumentRegistration reg);
         void Delete();
         /// <summary>Deletes the legacy ("icon") registration kept in slot 2.</summary>
-        void DeleteInstrumentRegistration2();
+        void DeleteIconInstrumentRegistration();
         /// <summary>The legacy ("icon") registration kept in slot 2, or null.</summary>
-        LocalInstrumentRegistration GetInstrumentRegistration2();
+        LocalInstrumentRegistration GetIconInstrumentRegistration();
         void UpdateInstrumentName(string instName);
     }
 

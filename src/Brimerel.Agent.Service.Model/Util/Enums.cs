@@ -1,9 +1,9 @@
 namespace Brimerel.Agent.Service.Model.Util
 {
     /// <summary>
-    /// Cloud environment of the agent (app setting "TfcEnvironment"). The code uses four vocabularies
-    /// for it (the registration widget's names, the on-premise names, the DEV/TEST client names and the
-    /// native-app sign-in environments); all are members here. Not_Set (0) means "no environment".
+    /// Cloud environment of the agent (app setting "TfcEnvironment"): the registration widget's names, the
+    /// on-premise names, the DEV/TEST client names and the native-app sign-in environments. Not_Set (0) means
+    /// "no environment".
     /// </summary>
     public enum TfcEnvironmentType
     {
@@ -64,8 +64,7 @@ namespace Brimerel.Agent.Service.Model.Util
     }
 
     /// <summary>
-    /// State of a link. The code spells the two states several ways; each spelling is an alias of
-    /// Connected or Disconnected.
+    /// State of a link: Connected or Disconnected, each under several names.
     /// </summary>
     public enum ConnectionStatus
     {

@@ -26,12 +26,12 @@ namespace Brimerel.Agent.Service.Logic
 
         public bool MigrateIconTokenToAdaptIsNeeded()
         {
-            return !ICAgentSettingsInstance.HasToken() && _localAgentDb.InstrumentRegistrationDal.GetInstrumentRegistration2() != null;
+            return !ICAgentSettingsInstance.HasToken() && _localAgentDb.InstrumentRegistrationDal.GetIconInstrumentRegistration() != null;
         }
 
         public bool MigrateIconTokenToAdapt()
         {
-            var iconRegistration = _localAgentDb.InstrumentRegistrationDal.GetInstrumentRegistration2();
+            var iconRegistration = _localAgentDb.InstrumentRegistrationDal.GetIconInstrumentRegistration();
             var result = _gwClientFactory.MigrateIconTokenToAdapt(new MigrateInstrumentToken
             {
                 DeviceId = iconRegistration.DeviceId,
@@ -46,7 +46,7 @@ namespace Brimerel.Agent.Service.Logic
             iconRegistration.DeviceId = result.Result.DeviceId;
             iconRegistration.MasterTokenUnencrypted = result.Result.MasterToken;
             _localAgentDb.InstrumentRegistrationDal.EncryptAndInsert(iconRegistration);
-            _localAgentDb.InstrumentRegistrationDal.DeleteInstrumentRegistration2();
+            _localAgentDb.InstrumentRegistrationDal.DeleteIconInstrumentRegistration();
             ICAgentSettingsInstance.Token = _localAgentDb.InstrumentRegistrationDal.Get();
             _progressNotifier.RaiseNotifyLogOnly(EventSource, $"Icon token migrated for device {iconRegistration.DeviceId}");
             return true;
@@ -54,7 +54,7 @@ namespace Brimerel.Agent.Service.Logic
 
         public void MigrateIconTokenToAdaptFailedSoUnregister()
         {
-            _localAgentDb.InstrumentRegistrationDal.DeleteInstrumentRegistration2();
+            _localAgentDb.InstrumentRegistrationDal.DeleteIconInstrumentRegistration();
             _progressNotifier.RaiseNotifyLogOnly(EventSource, "Icon token removed: the instrument must be registered again");
         }
     }

@@ -90,13 +90,13 @@ namespace Brimerel.Agent.Service.Logic
         }
 
         /// <summary>
-        /// Removes the local instrument registration/token2
+        /// Removes the local icon instrument registration
         /// from the database.
         /// </summary>
         [ExcludeFromCodeCoverage]
         public void DeleteIconTokenOnUnregister()
         {
-            this._localAgentDb.InstrumentRegistrationDal.DeleteInstrumentRegistration2();
+            this._localAgentDb.InstrumentRegistrationDal.DeleteIconInstrumentRegistration();
         }
 
         /// <summary>

@@ -51,7 +51,7 @@ namespace Brimerel.Agent.Service.Startup
            _scope = AgentDIBootstraper.Define();
 
             //This has to happen first because it is needed by other things
-            var globalSystemInfoObj = _scope.Resolve<IGlobalSystemInfo>() as  Brimerel.Agent.Service.Util.GlobalSystemInfo;
+            var globalSystemInfoObj = _scope.Resolve<IGlobalSystemInfo>();
             globalSystemInfoObj.TfcEnvironment = AgentServiceConfiguration.TfcEnvironment;
 
             _instrumentConfigurationBootstrap = _scope.Resolve<global::Agent.InstrumentConfigReporter.IInstrumentConfigurationBootstrap>();
@@ -77,7 +77,7 @@ namespace Brimerel.Agent.Service.Startup
             _signatureDb = AgentDIBootstraper.DIContainer.Resolve<ISignatureDb>();
             try
             {
-                _signatureDb.InitializeInstance((IProgressNotifier)ProgressNotifier.Instance);
+                _signatureDb.InitializeInstance(ProgressNotifier.Instance);
             }
             catch (Exception ex)
             {
@@ -170,8 +170,7 @@ namespace Brimerel.Agent.Service.Startup
             GwClient gwClient = _scope.Resolve<IGwClientFactory>().Create();
 
             StartupHelper.SyncAlmStateOnStartup();
-            var adaptFactory = _scope.Resolve<IAdaptGwClient>();
-            adaptFactory.Create();
+            _scope.Resolve<IAdaptGwClient>().Create();
             GwApiHandlerEx.Instance.Init(gwClient);
 
             _scope.Resolve<ITNGConfigurationManager>().RegisterTngCommunicationManagerOnStartup();

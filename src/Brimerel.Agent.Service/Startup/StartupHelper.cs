@@ -28,7 +28,7 @@ namespace Brimerel.Agent.Service.Startup
     public static class StartupHelper
     {
         private static readonly ILocalAgentDb _localAgentDb = AgentDIBootstraper.DIContainer.Resolve<ILocalAgentDb>();
-        private static readonly ICloudConnectionManager _cloudconnectionamanager = AgentDIBootstraper.DIContainer.Resolve<ICloudConnectionManager>();
+        private static readonly ICloudConnectionManager _cloudConnectionManager = AgentDIBootstraper.DIContainer.Resolve<ICloudConnectionManager>();
         private static readonly IAgentServiceUpgradeManager _agentServiceUpgradeManager = AgentDIBootstraper.DIContainer.Resolve<IAgentServiceUpgradeManager>();
         private static readonly IAlmanacStateManager _almanacStateManager =
             AgentDIBootstraper.DIContainer.Resolve<IAlmanacStateManager>();
@@ -45,11 +45,11 @@ namespace Brimerel.Agent.Service.Startup
         {
             try
             {
-                var stateKey = _localAgentDb.LocalAppStateDal.GetByKey(nameof(CloudAgentSQLConstants.SentIsInstalledEvent)).Value;
-                var isUpgradeFlag = _localAgentDb.LocalAppStateDal.GetByKey(nameof(CloudAgentSQLConstants.AgentServiceUpgradePerformed)).Value;
-                var stateKeyValue = AgentAssemblyVersion.CurrentVersion();
+                var sentInstalledVersion = _localAgentDb.LocalAppStateDal.GetByKey(nameof(CloudAgentSQLConstants.SentIsInstalledEvent)).Value;
+                var upgradePerformed = _localAgentDb.LocalAppStateDal.GetByKey(nameof(CloudAgentSQLConstants.AgentServiceUpgradePerformed)).Value;
+                var currentVersion = AgentAssemblyVersion.CurrentVersion();
                 // StartUp Check DB has SentIsInstalledEvent key and AgentServiceUpgradePerformed empty
-                if (stateKey != null && stateKey == stateKeyValue?.ToString(3) && string.IsNullOrEmpty(isUpgradeFlag))
+                if (sentInstalledVersion != null && sentInstalledVersion == currentVersion?.ToString(3) && string.IsNullOrEmpty(upgradePerformed))
                 {
                     ProgressNotifier.Instance.RaiseNotifyLogOnly(TraceSourceConstants.ServiceStartup,
                         "Agent Service is installed after recent upgrade");
@@ -64,13 +64,13 @@ namespace Brimerel.Agent.Service.Startup
                 }
 
                 // StartUp Check DB has SentIsInstalledEvent key but doesnt have value? OR DB has values but doesnt match with build
-                if (stateKey == null || (stateKey != null && new Version(stateKey) != stateKeyValue))
+                if (sentInstalledVersion == null || (sentInstalledVersion != null && new Version(sentInstalledVersion) != currentVersion))
                 {
                     ProgressNotifier.Instance.RaiseNotifyLogOnly(TraceSourceConstants.ServiceStartup, "Agent Service is installed manually or upgraded : StartUp Check");
                     _localAgentDb.LocalAppStateDal.Upsert(new AppStateItem
                     {
                         Key = nameof(CloudAgentSQLConstants.SentIsInstalledEvent),
-                        Value = stateKeyValue?.ToString(3)
+                        Value = currentVersion?.ToString(3)
                     });
 
                     _localAgentDb.LocalAppStateDal.Upsert(new AppStateItem
@@ -80,7 +80,7 @@ namespace Brimerel.Agent.Service.Startup
                     });
 
                     ProgressNotifier.Instance.RaiseNotifyLogOnly(TraceSourceConstants.ServiceStartup,
-                        $"Upserted AgentServiceLastUpgradeDate to {DateTime.UtcNow.ToString()} and SentIsInstalledEvent to {stateKeyValue?.ToString(3)}");
+                        $"Upserted AgentServiceLastUpgradeDate to {DateTime.UtcNow.ToString()} and SentIsInstalledEvent to {currentVersion?.ToString(3)}");
                     _localAgentDb.LocalAppStateDal.Upsert(new AppStateItem
                     {
                         Key = nameof(CloudAgentSQLConstants.AgentServiceForceUpgradeDate),
@@ -105,16 +105,16 @@ namespace Brimerel.Agent.Service.Startup
         {
             try
             {
-                var isPerformedUpgrade =
+                var upgradePerformed =
                      _localAgentDb.LocalAppStateDal.GetByKey(nameof(CloudAgentSQLConstants.AgentServiceUpgradePerformed))
                          .Value;
 
                 var lastUpgradedDate = _localAgentDb.LocalAppStateDal.GetByKey(nameof(CloudAgentSQLConstants.AgentServiceLastUpgradeDate)).Value;
 
                 ProgressNotifier.Instance.RaiseNotifyLogOnly(TraceSourceConstants.ServiceStartup,
-                    "Agent Service is installed manually or upgraded : " + isPerformedUpgrade + ", " + lastUpgradedDate);
+                    "Agent Service is installed manually or upgraded : " + upgradePerformed + ", " + lastUpgradedDate);
 
-                if (string.IsNullOrEmpty(isPerformedUpgrade))
+                if (string.IsNullOrEmpty(upgradePerformed))
                 {
                     ProgressNotifier.Instance.RaiseNotifyLogOnly(TraceSourceConstants.ServiceStartup,
                         "Agent Service is installed");
@@ -127,7 +127,7 @@ namespace Brimerel.Agent.Service.Startup
                     ProgressNotifier.Instance.RaiseNotifyLogOnly(TraceSourceConstants.ServiceStartup,
                         $"SetAgentServiceLastUpgraded : Upsert AgentServiceLastUpgradeDate to null");
                 }
-                else if (!string.IsNullOrEmpty(isPerformedUpgrade) && !string.IsNullOrEmpty(lastUpgradedDate))
+                else if (!string.IsNullOrEmpty(upgradePerformed) && !string.IsNullOrEmpty(lastUpgradedDate))
                 {
                     ProgressNotifier.Instance.RaiseNotifyLogOnly(TraceSourceConstants.ServiceStartup, "Agent Service is upgraded");
                     _localAgentDb.LocalAppStateDal.DeleteRowEntry(nameof(CloudAgentSQLConstants.AgentServiceUpgradePerformed));

@@ -33,7 +33,7 @@ namespace Brimerel.Agent.Service.Startup
                 configurator.SetStopTimeout(TimeSpan.FromSeconds(45));
             });
 
-            var exitCodeValue = (int) Convert.ChangeType(exitCode, exitCode.GetTypeCode()); 
+            var exitCodeValue = (int)exitCode; 
             TopShelfServiceControl.LogMessageOnExit(exitCode);
 
             Environment.ExitCode = exitCodeValue;
@@ -47,9 +47,9 @@ namespace Brimerel.Agent.Service.Startup
         public static void WriteUnhandledException(Exception ex, string source)
         {
             const string message = "[Critial] An unhandled exception was thrown from {0}:\n\n{1}";
-            var exception = string.Format(message, source, ex);
+            var text = string.Format(message, source, ex);
             var randomString = Guid.NewGuid().ToString().Substring(0, 3);
-            File.WriteAllText(Path.Combine(ICAgentPaths.CloudAgentLogPath(), string.Format("_icagent_service_criticalerror_{0}_{1:yyyyMMdd_HHmmss}_{2}.log", source, DateTime.Now, randomString)), exception);
+            File.WriteAllText(Path.Combine(ICAgentPaths.CloudAgentLogPath(), string.Format("_icagent_service_criticalerror_{0}_{1:yyyyMMdd_HHmmss}_{2}.log", source, DateTime.Now, randomString)), text);
         }
     }
 }

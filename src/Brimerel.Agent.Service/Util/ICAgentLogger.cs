@@ -24,8 +24,8 @@ namespace Brimerel.Agent.Service.Util
         /// </summary>
         static ICAgentLogger()
         {
-            string TfcEnvironment = ConfigurationManager.AppSettings["TfcEnvironment"];
-            string appLogFileName = "icagent_" + TfcEnvironment + ".log";
+            string tfcEnvironment = ConfigurationManager.AppSettings["TfcEnvironment"];
+            string appLogFileName = "icagent_" + tfcEnvironment + ".log";
             var logFilePath = System.IO.Path.Combine(ICAgentPaths.CloudAgentLogPath(), appLogFileName);
             Log.Logger = new LoggerConfiguration()
             .Enrich.WithExceptionDetails()
@@ -85,8 +85,8 @@ namespace Brimerel.Agent.Service.Util
 
         public string CurrentLogFile()
         {
-            var  md5Hash = _logfileName.Replace(".log", "")+"*.log";
-            return (from m in (System.IO.Directory.GetFiles(ICAgentPaths.CloudAgentLogPath(), md5Hash)) orderby m descending select m).FirstOrDefault();
+            var  searchPattern = _logfileName.Replace(".log", "")+"*.log";
+            return (from m in (System.IO.Directory.GetFiles(ICAgentPaths.CloudAgentLogPath(), searchPattern)) orderby m descending select m).FirstOrDefault();
         }
     }
 }

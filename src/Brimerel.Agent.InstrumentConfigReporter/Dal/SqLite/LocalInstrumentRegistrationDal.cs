@@ -28,7 +28,7 @@ namespace Brimerel.Agent.InstrumentConfigReporter.Dal.SqLite
             return Get(CurrentSlot);
         }
 
-        public LocalInstrumentRegistration GetInstrumentRegistration2()
+        public LocalInstrumentRegistration GetIconInstrumentRegistration()
         {
             return Get(LegacySlot);
         }
@@ -67,7 +67,7 @@ namespace Brimerel.Agent.InstrumentConfigReporter.Dal.SqLite
             Execute("DELETE FROM InstrumentRegistration WHERE Slot = @s", ("@s", CurrentSlot));
         }
 
-        public void DeleteInstrumentRegistration2()
+        public void DeleteIconInstrumentRegistration()
         {
             Execute("DELETE FROM InstrumentRegistration WHERE Slot = @s", ("@s", LegacySlot));
         }

@@ -1,38 +1,38 @@
-// First-commit files import these namespaces (StartupHelper.cs: Model.Database, Model.Extensions;
+// Namespaces that files import with `using` (StartupHelper.cs: Model.Database, Model.Extensions;
 // RegisterInstrumentManager.cs: Model.ExternalApiModel; AgentServiceStartup.cs: Model.Comms.Acq,
-// Model.Comms.Ast) but use nothing from them. A namespace exists only with a type in it.
+// Model.Comms.Ast) but take no type from: each needs one type to exist.
 
 namespace Brimerel.Agent.Service.Model.Database
 {
-    internal static class DatabaseNamespace
+    internal static class NamespaceAnchor
     {
     }
 }
 
 namespace Brimerel.Agent.Service.Model.Extensions
 {
-    internal static class ExtensionsNamespace
+    internal static class NamespaceAnchor
     {
     }
 }
 
 namespace Brimerel.Agent.Service.Model.ExternalApiModel
 {
-    internal static class ExternalApiModelNamespace
+    internal static class NamespaceAnchor
     {
     }
 }
 
 namespace Brimerel.Agent.Service.Model.Comms.Acq
 {
-    internal static class AcqNamespace
+    internal static class NamespaceAnchor
     {
     }
 }
 
 namespace Brimerel.Agent.Service.Model.Comms.Ast
 {
-    internal static class AstNamespace
+    internal static class NamespaceAnchor
     {
     }
 }
