@@ -5,7 +5,7 @@ using Brimerel.Agent.Service.Model.Util;
 namespace Brimerel.Agent.DeviceConnect
 {
     /// <summary>Keeps the Device Connect subscription on the device of the current registration.</summary>
-    public class DeviceConnectClientProvider : Brimerel.Agent.Service.DeviceConnect.IDeviceConnectClientProviderBase
+    public class DeviceConnectClientProvider : IDeviceConnectClientProviderBase
     {
         private readonly IRemoteCommandEventListener _remoteCommandEventListener;
         private readonly IProgressNotifier _progressNotifier;

@@ -7,14 +7,3 @@ namespace Brimerel.Agent.DeviceConnect
         void Renew(bool force = false);
     }
 }
-
-namespace Brimerel.Agent.Service.DeviceConnect
-{
-    /// <summary>
-    /// The same provider as <see cref="Brimerel.Agent.DeviceConnect.IDeviceConnectClientProviderBase"/>: code inside
-    /// Brimerel.Agent.Service.* reaches it as DeviceConnect.IDeviceConnectClientProviderBase. One singleton serves both.
-    /// </summary>
-    public interface IDeviceConnectClientProviderBase : Brimerel.Agent.DeviceConnect.IDeviceConnectClientProviderBase
-    {
-    }
-}

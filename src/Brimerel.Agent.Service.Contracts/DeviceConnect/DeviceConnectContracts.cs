@@ -3,7 +3,9 @@ using Brimerel.Adapt.BaseModel;
 using Brimerel.Agent.Service.Contracts.Models;
 using Brimerel.Agent.Service.Model.General;
 using Brimerel.Agent.Service.Model.Util;
+using Brimerel.ICSCommon.Model.Gw;
 using Brimerel.ICSCommon.Model.Inst;
+using Brimerel.ICSCommon.Model.UserDetails;
 
 namespace Brimerel.Agent.Service.Contracts.DeviceConnect
 {
@@ -31,9 +33,12 @@ namespace Brimerel.Agent.Service.Contracts.DeviceConnect
         BaseResult<UpdateInstNameWithDeviceIdSM> RenameDevice(UpdateInstNameWithDeviceIdSM instInfo);
     }
 
-    // Keyed per platform like IRegisterInstrumentManagerWebInternal; no member is reached through it.
+    // Cloud calls of user linking that differ per platform (keyed by the instrument platform).
     public interface ILinkUserManagerWebInternal
     {
+        BaseResult<UserRegistrationResultSM> LinkUser(UserRegistrationRequestSM data);
+        BaseResult<UnlinkUserResult> UnLinkUser(UnlinkUserRequestSM data);
+        BaseResult<AgentModifyUserRoleResponse> ModifyUserRole(AgentModifyUserRoleRequest data);
     }
 
     // Starts the DeviceConnect (MQTT) client for an environment; deviceId is null before registration.

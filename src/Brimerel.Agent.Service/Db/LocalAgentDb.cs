@@ -14,7 +14,7 @@ namespace Brimerel.Agent.Service.Db
 {
     public class LocalAgentDb : ILocalAgentDb, IDisposable
     {
-        private readonly ISQLiteConnFactory sqLiteConn = new SQLiteConnFactory();
+        private readonly ISQLiteConnFactory _sqLiteConnFactory = new SQLiteConnFactory();
         private IGwClientFactory _gwClientFactory;
         private IProgressNotifier _progressNotifier;
         private bool _isDisposed;
@@ -25,7 +25,7 @@ namespace Brimerel.Agent.Service.Db
             _gwClientFactory = AgentDIBootstraper.DIContainer.Resolve<IGwClientFactory>();
             _progressNotifier = AgentDIBootstraper.DIContainer.Resolve<Contracts.IProgressNotifier>();
 
-            SQLiteConnection = sqLiteConn.CreateSQLiteConnection();
+            SQLiteConnection = _sqLiteConnFactory.CreateSQLiteConnection();
             InstrumentRegistrationDal = new LocalInstrumentRegistrationDal(SQLiteConnection);
             SerialNumberManualDal = new LocalSerialNumberManualDal(SQLiteConnection);
             BufferedMessageDal = new LocalBufferedMessageDal(SQLiteConnection);

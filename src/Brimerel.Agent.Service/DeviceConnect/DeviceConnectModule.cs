@@ -12,7 +12,6 @@ namespace Brimerel.Agent.Service.DeviceConnect
         {
             builder.RegisterType<RemoteCommandEventListener>().As<IRemoteCommandEventListener>().SingleInstance();
             builder.RegisterType<DeviceConnectClientProvider>()
-                .As<IDeviceConnectClientProviderBase>()
                 .As<Brimerel.Agent.DeviceConnect.IDeviceConnectClientProviderBase>()
                 .SingleInstance();
             builder.RegisterType<DeviceConnectBootStrap>().As<IDeviceConnectBootStrap>().SingleInstance();

@@ -34,7 +34,7 @@ namespace Brimerel.Agent.Service.Logic
 
         public bool GetIsBusyStatus()
         {
-            if (GetAgentServiceState() < 4)
+            if (GetAgentServiceState() < (int)AgentServiceState.IsGenerating)
                 return false;
             else
                 return true;

@@ -112,16 +112,16 @@ namespace Brimerel.Agent.Service.Logic
                 ? DateTime.MinValue
                 : DateTime.Parse(value);
 
-            var AgentServiceForceUpgradeDate = _localAgentDb.LocalAppStateDal.GetByKey("AgentServiceForceUpgradeDate").Value;
-            if (string.IsNullOrWhiteSpace(AgentServiceForceUpgradeDate))
+            var forceUpgradeDate = _localAgentDb.LocalAppStateDal.GetByKey("AgentServiceForceUpgradeDate").Value;
+            if (string.IsNullOrWhiteSpace(forceUpgradeDate))
             {
                 result.ForceUpgradeDate = null;
             }
             else
             {
-                if (DateTime.TryParse(AgentServiceForceUpgradeDate, out DateTime forceUpgradedAT))
+                if (DateTime.TryParse(forceUpgradeDate, out DateTime parsedForceUpgradeDate))
                 {
-                    result.ForceUpgradeDate = forceUpgradedAT;
+                    result.ForceUpgradeDate = parsedForceUpgradeDate;
                 }
                 else
                 {
@@ -129,8 +129,7 @@ namespace Brimerel.Agent.Service.Logic
                 }
             }
 
-            string version = AgentAssemblyVersion.CurrentAppVersion();
-            result.AgentServiceVersion = version;
+            result.AgentServiceVersion = AgentAssemblyVersion.CurrentAppVersion();
 
             result.TfcEnvironment = AgentServiceConfiguration.TfcEnvironment;
             result.GatewayApiUrl = AdaptLinkHelper.Instance.IroncladGatewayApiUrl();
@@ -160,9 +159,9 @@ namespace Brimerel.Agent.Service.Logic
                 result.GatewayApiVersion = gwVersionInfo.Result.CurrentVersion;
                 result.MinimumAgentSupported = gwVersionInfo.Result?.MinimumAgentSupported;
 
-                var gatewayApiReleaseDate = _localAgentDb.LocalAppStateDal.GetByKey("GatewayApiVersion").Value;
+                var storedGatewayApiVersion = _localAgentDb.LocalAppStateDal.GetByKey("GatewayApiVersion").Value;
 
-                if (!string.IsNullOrWhiteSpace(gatewayApiReleaseDate) && !gatewayApiReleaseDate.Equals(result.GatewayApiVersion))
+                if (!string.IsNullOrWhiteSpace(storedGatewayApiVersion) && !storedGatewayApiVersion.Equals(result.GatewayApiVersion))
                 {
                     _localAgentDb.LocalAppStateDal.Upsert(new AppStateItem { Key = "GatewayApiVersion", Value = result.GatewayApiVersion });
                     _localAgentDb.LocalAppStateDal.Upsert(new AppStateItem { Key = "GatewayApiReleaseDate", Value = result.GatewayApiReleaseDate.ToString() });
@@ -190,12 +189,9 @@ namespace Brimerel.Agent.Service.Logic
             var gwResult = _gwClientFactory.GwVersionInfo();
             if (gwResult.IsSuccess && gwResult.Result != null)
             {
-                DateTime releaseDate = gwResult.Result.ReleaseDate;
-                string GatewayApiVersion = gwResult.Result.CurrentVersion;
-                string MinimumAgentSupported = gwResult.Result.MinimumAgentSupported;
-                _localAgentDb.LocalAppStateDal.Upsert(new AppStateItem { Key = "GatewayApiVersion", Value = GatewayApiVersion });
-                _localAgentDb.LocalAppStateDal.Upsert(new AppStateItem { Key = "GatewayApiReleaseDate", Value = releaseDate.ToString() });
-                _localAgentDb.LocalAppStateDal.Upsert(new AppStateItem { Key = "MinimumAgentSupported", Value = MinimumAgentSupported });
+                _localAgentDb.LocalAppStateDal.Upsert(new AppStateItem { Key = "GatewayApiVersion", Value = gwResult.Result.CurrentVersion });
+                _localAgentDb.LocalAppStateDal.Upsert(new AppStateItem { Key = "GatewayApiReleaseDate", Value = gwResult.Result.ReleaseDate.ToString() });
+                _localAgentDb.LocalAppStateDal.Upsert(new AppStateItem { Key = "MinimumAgentSupported", Value = gwResult.Result.MinimumAgentSupported });
             }
 
             if (updateForceUpgradeDateTime && string.IsNullOrWhiteSpace(_localAgentDb.LocalAppStateDal.GetByKey("AgentServiceForceUpgradeDate").Value))
@@ -274,9 +270,9 @@ namespace Brimerel.Agent.Service.Logic
         /// <returns> new version available or not</returns>
         private bool IsNewCloudVersionAvailable()
         {
-            var appInstalledVersion = new System.Version((_localAgentDb.LocalAppStateDal.GetByKey("SentIsInstalledEvent").Value));
-            var currentVersion = _updateManager.GetCloudVersion();
-            if (currentVersion.CompareTo(appInstalledVersion) > 0)
+            var appInstalledVersion = new System.Version(_localAgentDb.LocalAppStateDal.GetByKey("SentIsInstalledEvent").Value);
+            var cloudVersion = _updateManager.GetCloudVersion();
+            if (cloudVersion.CompareTo(appInstalledVersion) > 0)
             {
                 return true;
             }

@@ -30,7 +30,6 @@ namespace Brimerel.Agent.Service.Logic
             this._localAgentDb = localAgentDb;
             this._progressNotifier = progressNotifier;
             this._adaptGwClient = adaptGwClient;
-            this._progressNotifier = progressNotifier;
         }
 
         public bool IsFileExtensionDangerous(string extension)

@@ -45,7 +45,7 @@ namespace Brimerel.Agent.Service.Logic
         private readonly IRegisterInstrumentManagerWebInternal _registerInstrumentManagerWebInternal;
         private readonly IRegisterInstrumentManagerInternal _registerInstrumentManagerInternal;
         private readonly IRemoteCommandEventListener _remoteCommandEventListener;
-        private readonly DeviceConnect.IDeviceConnectClientProviderBase _deviceConnectClientProvider;
+        private readonly Brimerel.Agent.DeviceConnect.IDeviceConnectClientProviderBase _deviceConnectClientProvider;
         private readonly IProgressNotifier _progressNotifier;
         private readonly IUpdateInstrumentConfiguredToCloud _updateInstrumentConfiguredToCloud;
         private readonly IInstrumentStatusTimer _instrumentStatusTimer;
@@ -69,7 +69,7 @@ namespace Brimerel.Agent.Service.Logic
             IInstalledSoftwareManager installedSoftwareManager,
             IRegisterInstrumentManagerInternal registerInstrumentManagerInternal,
             Func<TfcInstrumentPlatform, IRegisterInstrumentManagerWebInternal> registerInstrumentManagerFactory,
-            DeviceConnect.IDeviceConnectClientProviderBase deviceConnectClientProvider,
+            Brimerel.Agent.DeviceConnect.IDeviceConnectClientProviderBase deviceConnectClientProvider,
             IRemoteCommandEventListener remoteCommandEventListener,
             IProgressNotifier progressNotifier,
             IUpdateInstrumentConfiguredToCloud updateInstrumentConfiguredToCloud,

@@ -12,7 +12,7 @@ namespace Brimerel.Agent.Service.Util
     /// </summary>
     public class AdaptGwClient : IAdaptGwClient
     {
-        private const string AdaptHostName = "/api/adapt";
+        private const string AdaptApiPath = "/api/adapt";
         private readonly object _sync = new object();
         private AdaptGatewayClient _client;
         private AnonymousAdaptGatewayClient _anonymousClient;
@@ -21,7 +21,7 @@ namespace Brimerel.Agent.Service.Util
         {
             lock (_sync)
             {
-                var url = AdaptLinkHelper.Instance.IroncladGatewayApiUrl() + AdaptHostName;
+                var url = AdaptLinkHelper.Instance.IroncladGatewayApiUrl() + AdaptApiPath;
                 _client = new AdaptGatewayClient(url, TokenConverter.InstrumentTokenToUnt, ICAgentLogger.Instance,
                     DetectNetworkStatusChange.IsNetworkAvailable);
                 _anonymousClient = new AnonymousAdaptGatewayClient(url, ICAgentLogger.Instance,

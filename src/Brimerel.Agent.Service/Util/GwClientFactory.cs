@@ -72,7 +72,7 @@ namespace Brimerel.Agent.Service.Util
                 ClientVersion = AgentAssemblyVersion.CurrentAppVersion()
             };
             
-            string hostName = "/api/lsms-ics";
+            string apiPath = "/api/lsms-ics";
             string url = AdaptLinkHelper.Instance.IroncladGatewayApiUrl();
             if(clientInfo.ClientEnv == "LOCAL")
             {
@@ -85,16 +85,16 @@ namespace Brimerel.Agent.Service.Util
                 {                                 
                     if(AgentServiceConfiguration.TfcEnvironment.ToString() != "LOCAL")
                     {
-                        hostName = hostName + "-" + AgentServiceConfiguration.TfcEnvironment.ToString().ToLower();
+                        apiPath = apiPath + "-" + AgentServiceConfiguration.TfcEnvironment.ToString().ToLower();
                     }
                 }
             }
             if (_clientType == PlatformDeviceConnect)
             {
-                _gwClient = new GwDcClient(url + hostName, TokenConverter.InstrumentTokenToUnt,ProgressNotifier.Instance.RaiseNotifyVerbose, ICAgentLogger.Instance,null, DetectNetworkStatusChange.IsNetworkAvailable, clientInfo);
+                _gwClient = new GwDcClient(url + apiPath, TokenConverter.InstrumentTokenToUnt,ProgressNotifier.Instance.RaiseNotifyVerbose, ICAgentLogger.Instance,null, DetectNetworkStatusChange.IsNetworkAvailable, clientInfo);
                 return _gwClient;
             }
-            _gwClient = new GwClient(url + hostName, TokenConverter.InstrumentTokenToUnt, ProgressNotifier.Instance.RaiseNotifyVerbose, ICAgentLogger.Instance,null, DetectNetworkStatusChange.IsNetworkAvailable, clientInfo);
+            _gwClient = new GwClient(url + apiPath, TokenConverter.InstrumentTokenToUnt, ProgressNotifier.Instance.RaiseNotifyVerbose, ICAgentLogger.Instance,null, DetectNetworkStatusChange.IsNetworkAvailable, clientInfo);
             return _gwClient;
         }
 

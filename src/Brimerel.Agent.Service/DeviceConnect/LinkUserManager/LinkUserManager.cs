@@ -38,8 +38,8 @@ namespace Brimerel.Agent.Service.DeviceConnect.LinkUserManager
             _webInternalFactory = webInternalFactory;
         }
 
-        // The per-platform cloud calls; ILinkUserManagerWebInternal declares no members, so the legacy class is used as such.
-        private LinkUserManagerWebLegacy Web => (LinkUserManagerWebLegacy)_webInternalFactory(FeatureToggle.TfcPlatform);
+        // The per-platform cloud calls.
+        private ILinkUserManagerWebInternal Web => _webInternalFactory(FeatureToggle.TfcPlatform);
 
         public LocalSimpleResult LinkUser(LocalLinkUser user)
         {
@@ -71,7 +71,7 @@ namespace Brimerel.Agent.Service.DeviceConnect.LinkUserManager
             {
                 UserName = user.UserName,
                 PrincipalId = linked.Result.UserPrincipalId,
-                Role = anyLinked ? NonAdminRole() : LocalInstUserRole.Admin
+                Role = anyLinked ? LocalInstUserRole.User : LocalInstUserRole.Admin
             });
             _progressNotifier.RaiseNotify(EventSource, $"User '{user.UserName}' linked to this instrument", ProgressNotifyColor.Success);
             return result;
@@ -161,12 +161,6 @@ namespace Brimerel.Agent.Service.DeviceConnect.LinkUserManager
                 throw new InvalidOperationException("Unable to read the user details: " + (details?.ErrorDetail ?? details?.Error));
             }
             return details.Result;
-        }
-
-        private static LocalInstUserRole NonAdminRole()
-        {
-            return Enum.GetValues(typeof(LocalInstUserRole)).Cast<LocalInstUserRole>()
-                .Where(r => r != LocalInstUserRole.Admin).DefaultIfEmpty(LocalInstUserRole.Admin).First();
         }
 
         /// <summary>The user-link calls of the legacy (gateway) platform.</summary>

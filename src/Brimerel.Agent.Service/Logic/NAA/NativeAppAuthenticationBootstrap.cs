@@ -15,7 +15,7 @@ namespace Brimerel.Agent.Service.Logic.NAA
 
         public void Initialize(string tfcEnvironment)
         {
-            switch ((TfcEnvironmentType?)Enum.Parse(typeof(TfcEnvironmentType), tfcEnvironment))
+            switch ((TfcEnvironmentType)Enum.Parse(typeof(TfcEnvironmentType), tfcEnvironment))
             {
                 case default(TfcEnvironmentType):
                 case TfcEnvironmentType.Local:
