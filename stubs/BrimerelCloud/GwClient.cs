@@ -941,7 +941,7 @@ namespace Brimerel.AgentApiClient
             public bool DevicesChanged { get; set; }
             public bool StorageChanged { get; set; }
 
-            public StandInStorage Storage => _storage ?? (_storage = StandInCloud.Load<StandInStorage>(StorageFile));
+            public StandInStorage Storage => _storage ?? (_storage = StandInCloud.Load<StandInStorage>(StandInCloud.StorageFile));
 
             public void Save()
             {
@@ -952,12 +952,10 @@ namespace Brimerel.AgentApiClient
 
                 if (StorageChanged)
                 {
-                    StandInCloud.Save(StorageFile, _storage);
+                    StandInCloud.Save(StandInCloud.StorageFile, _storage);
                 }
             }
         }
-
-        private const string StorageFile = "storage.json";
 
         /// <summary>Runs a call: fails as unreachable without network, serializes access to the cloud's files.</summary>
         protected BaseResult<T> Run<T>(string operation, Func<BaseResult<T>> body)
