@@ -55,9 +55,9 @@ namespace Brimerel.Agent.Service.SignalRHub
             }
         }
 
-        private static void ProgressNotifierNotifyUploadProgressEvent(UploadProgressItem obj)
+        private static void ProgressNotifierNotifyUploadProgressEvent(UploadProgressItem uploadProgressItem)
         {
-            AddEventArgs(new NotifyUploadProgressEventArgs() { UploadProgressItem = obj });
+            AddEventArgs(new NotifyUploadProgressEventArgs() { UploadProgressItem = uploadProgressItem });
         }        
 
         private static void ProgressNotifierNotifyLinkUserEvent(LinkUserRemoteEvent linkUserRemoteEvent)
@@ -119,23 +119,23 @@ namespace Brimerel.Agent.Service.SignalRHub
             AddEventArgs(new NotifyUnRegisterArgs());
         }
 
-        private static void ProgressNotifierNotifyConnectionStatusEvent(ConnectionType arg1, ConnectionStatus arg2)
+        private static void ProgressNotifierNotifyConnectionStatusEvent(ConnectionType connectionType, ConnectionStatus connectionStatus)
         {
-            AddEventArgs(new NotifyConnectionStatusEventArgs() { ConnectionType = arg1, ConnectionStatus = arg2 });
+            AddEventArgs(new NotifyConnectionStatusEventArgs() { ConnectionType = connectionType, ConnectionStatus = connectionStatus });
         }
 
-        private static void ProgressNotifierNotifyEvent(NotifyItem arg1, ProgressNotifyColor arg2)
+        private static void ProgressNotifierNotifyEvent(NotifyItem notifyItem, ProgressNotifyColor color)
         {
-            if (arg2 == ProgressNotifyColor.none)
+            if (color == ProgressNotifyColor.none)
             {
                 return;
             }
-            AddEventArgs(new NotifyEventArgs() { NotifyItem = arg1, Color = arg2 });
+            AddEventArgs(new NotifyEventArgs() { NotifyItem = notifyItem, Color = color });
         }
 
-        private static void ProgressNotifierNotifyAcquisitionStatusEvent(IsAcquisitionServiceConnected arg1)
+        private static void ProgressNotifierNotifyAcquisitionStatusEvent(IsAcquisitionServiceConnected status)
         {
-            AddEventArgs(new NotifyAcquisitionStatusEventArgs() { Status = arg1 });
+            AddEventArgs(new NotifyAcquisitionStatusEventArgs() { Status = status });
         }
 
         private static void ProgressNotifierNotifyUserRoleChangeEvent(string userName, string oldRole, string newRole)

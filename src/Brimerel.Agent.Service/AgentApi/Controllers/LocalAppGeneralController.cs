@@ -119,10 +119,10 @@ namespace Brimerel.Agent.Service.AgentApi.Controllers
       }
       _localAgentDb.InstSettingsDal.Save(instSettings);
       ICAgentSettingsInstance.InstSettings = instSettings;
-      var almanacStateManager = _almanacStateManager.UpdateAlmanacState(ICAgentSettingsInstance.InstSettings.IsAlmanacEnabled);
-      if (!almanacStateManager.IsSuccess)
+      var almanacStateResult = _almanacStateManager.UpdateAlmanacState(ICAgentSettingsInstance.InstSettings.IsAlmanacEnabled);
+      if (!almanacStateResult.IsSuccess)
       {
-        return BadRequest(almanacStateManager.Error);
+        return BadRequest(almanacStateResult.Error);
       }
       
 
@@ -201,10 +201,10 @@ namespace Brimerel.Agent.Service.AgentApi.Controllers
 
         ICAgentSettingsInstance.InstSettings = localAlmanacState.InstrumentSettings;
 
-        var almanacStateManager = _almanacStateManager.UpdateAlmanacState(enableAlmanac);
-        if (!almanacStateManager.IsSuccess)
+        var almanacStateResult = _almanacStateManager.UpdateAlmanacState(enableAlmanac);
+        if (!almanacStateResult.IsSuccess)
         {
-          return BadRequest(almanacStateManager.Error);
+          return BadRequest(almanacStateResult.Error);
         }
 
         return Ok(localAlmanacState);

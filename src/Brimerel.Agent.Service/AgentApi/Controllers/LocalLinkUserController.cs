@@ -212,8 +212,8 @@ namespace Brimerel.Agent.Service.AgentApi.Controllers
                 data.RequestedPrincipalId = activeUser?.PrincipalId;
                 data.RequestId = Guid.NewGuid().ToString();
 
-                var dataTask = _linkusermanager.ModifyUserRole(data);
-                return Ok(dataTask);
+                var modifyResult = _linkusermanager.ModifyUserRole(data);
+                return Ok(modifyResult);
             }
             catch (Exception ex)
             {

@@ -91,13 +91,13 @@ namespace Brimerel.Agent.Service.AgentApi.InstrumentsApi
             var calResults = new List<CalibrationResult>();
             foreach (var calTngCalibrationResult in tngSessionRes.Results)
             {
-                var calRs = TngCalibrationResultMapper.ToCalibrationResult(calTngCalibrationResult);
-                calResults.Add(calRs);
+                var calibrationResult = TngCalibrationResultMapper.ToCalibrationResult(calTngCalibrationResult);
+                calResults.Add(calibrationResult);
             }
 
             var unixTimeEnd = UnixTimeUtil.DateTimeToUnixTimeStamp(tngSessionRes.TimeEnd);
             var unixTimeStart = UnixTimeUtil.DateTimeToUnixTimeStamp(tngSessionRes.TimeStart);
-            var ae = new AddInstrumentEvent()
+            var instrumentEvent = new AddInstrumentEvent()
             {
                 EventTimestamp = UnixTimeUtil.UnixTimeNow(),
                 Operator = ICAgentSettingsInstance.ActiveTfcUsername,
@@ -105,9 +105,9 @@ namespace Brimerel.Agent.Service.AgentApi.InstrumentsApi
             };
             if (tngSessionRes.SessionType == instrumentBootUp)
             {
-                ae.EventCategory = EventCategory.System;
-                ae.EventValue = systemEventValue;
-                ae.DetailPowerCycleEvent = new DetailPowerCycleEvent()
+                instrumentEvent.EventCategory = EventCategory.System;
+                instrumentEvent.EventValue = systemEventValue;
+                instrumentEvent.DetailPowerCycleEvent = new DetailPowerCycleEvent()
                 {
                     SoftwareVersion = tngSessionRes.SoftwareVersion,
                     TimeEnd = unixTimeEnd,
@@ -118,26 +118,26 @@ namespace Brimerel.Agent.Service.AgentApi.InstrumentsApi
             }
             else
             {
-                Enum.TryParse<CalibrationCategory>(tngSessionRes.SessionType, out var outVal);
+                Enum.TryParse<CalibrationCategory>(tngSessionRes.SessionType, out var calibrationCategory);
                 var massSpec = _knownConfiguredManager.GetWellKnownConfiguredMassSpec();
-                ae.EventCategory = EventCategory.Calibration;
-                ae.EventValue = calibrationEventValue;
+                instrumentEvent.EventCategory = EventCategory.Calibration;
+                instrumentEvent.EventValue = calibrationEventValue;
                 var calibrationEvent = new DetailCalibrationEvent()
                 {
                     TimeEnd = unixTimeEnd,
                     TimeStart = unixTimeStart,
                     Results = calResults,
                     Id = tngSessionRes.Id,
-                    Category = outVal,
+                    Category = calibrationCategory,
                     InstModule = massSpec.InstrumentNameDisplay
                 };
-                ae.DetailCalibration = calibrationEvent;
+                instrumentEvent.DetailCalibration = calibrationEvent;
             }
 
             if (_localAgentDb != null)
             {
-                _progressNotifier?.RaiseNotify(tngEventLogger, "Insert Logbook entry" + ae.EventCategory);
-                _localAgentDb.BufferedMessageDal.InsertMessage(ae);
+                _progressNotifier?.RaiseNotify(tngEventLogger, "Insert Logbook entry" + instrumentEvent.EventCategory);
+                _localAgentDb.BufferedMessageDal.InsertMessage(instrumentEvent);
                 _localAgentDb.SynchronizeManager.TrySynchronize(false);
             }
         }
