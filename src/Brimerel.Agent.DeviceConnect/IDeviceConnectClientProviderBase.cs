@@ -1,6 +1,6 @@
 namespace Brimerel.Agent.DeviceConnect
 {
-    /// <summary>Provides the device's Device Connect (MQTT) client and its credentials.</summary>
+    /// <summary>Renews the Device Connect subscription for the current registration.</summary>
     public interface IDeviceConnectClientProviderBase
     {
         /// <summary>Re-creates the client for the current registration; force: also after the registration went away.</summary>

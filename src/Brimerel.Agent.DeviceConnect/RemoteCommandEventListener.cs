@@ -10,7 +10,7 @@ namespace Brimerel.Agent.DeviceConnect
     /// Receives the cloud's remote commands for this device over the Device Connect channel and raises them as events:
     /// "Rename" (arg NewName), "Disconnect" (the cloud user's PrincipalId/UserName) and "LinkAdminUser" (the account
     /// linked as admin after a registration). It listens only on the device it was subscribed to (at start, registration
-    /// or reconnect), like the MQTT client it stands in for.
+    /// or reconnect).
     /// </summary>
     public class RemoteCommandEventListener : IRemoteCommandEventListener, IDisposable
     {

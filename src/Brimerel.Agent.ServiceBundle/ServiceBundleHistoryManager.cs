@@ -63,7 +63,7 @@ namespace Brimerel.Agent.ServiceBundle
         /// <summary>
         /// Called when an upload request ends (successfully or not). Finds the history row by its upload request id.
         /// </summary>
-        public void UpdateServiceBundleHistory(string principalId, string isCompleted, bool isUploadSuccess, DateTime when,
+        public void UpdateServiceBundleHistory(string principalId, string status, bool isUploadSuccess, DateTime updatedDate,
             string uploadError, string serviceBundleName, string metadata, string uploadData, int uploadRequestId)
         {
             lock (_lock)
@@ -80,7 +80,7 @@ namespace Brimerel.Agent.ServiceBundle
                 item.FailedReason = failed ? (uploadError ?? "Upload failed") : null;
                 item.ServiceBundleName = serviceBundleName ?? item.ServiceBundleName;
                 item.IsLocalCopy = item.IsLocalCopy && failed;
-                item.UpdatedUtc = when == default(DateTime) ? DateTime.UtcNow : when;
+                item.UpdatedUtc = updatedDate == default(DateTime) ? DateTime.UtcNow : updatedDate;
                 Dal.InsertOrUpdate(item);
                 _progressNotifier.RaiseNotifyLogOnly(EventSource,
                     $"Service bundle {item.ServiceBundleName} (request {item.RequestId}) upload {(failed ? "failed: " + item.FailedReason : "completed")}");

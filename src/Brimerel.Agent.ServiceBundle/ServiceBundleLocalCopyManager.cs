@@ -25,7 +25,7 @@ namespace Brimerel.Agent.ServiceBundle
         public ServiceBundleLocalCopyManager(IServiceBundleManager serviceBundleManager, IServiceBundleHistoryManager historyManager,
             IPathManager pathManager, IProgressNotifier progressNotifier)
         {
-        // The service-bundle DI interfaces declare no members (they only name the parts), so the parts are used as the classes they are.
+            // The service-bundle DI interfaces lack members used here, so the parts are used as the classes they are.
             _serviceBundleManager = (ServiceBundleManager)serviceBundleManager;
             _historyManager = (ServiceBundleHistoryManager)historyManager;
             _pathManager = pathManager;

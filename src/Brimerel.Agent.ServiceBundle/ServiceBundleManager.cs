@@ -47,7 +47,7 @@ namespace Brimerel.Agent.ServiceBundle
             IServiceBundleManagerRequestSupportFiles requestSupportFiles, Lazy<ICloudUploader> cloudUploader,
             Lazy<IUploadQueueProcessor> uploadQueueProcessor)
         {
-        // The service-bundle DI interfaces declare no members (they only name the parts), so the parts are used as the classes they are.
+            // The service-bundle DI interfaces lack members used here, so the parts are used as the classes they are.
             _localAgentDb = localAgentDb;
             _progressNotifier = progressNotifier;
             _pathManager = pathManager;

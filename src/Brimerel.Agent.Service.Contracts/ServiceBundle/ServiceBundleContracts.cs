@@ -41,7 +41,7 @@ namespace Brimerel.Agent.Service.Contracts.ServiceBundle
 
         void AddLogBookEntryForSBUpload(ShareWithServiceType type, string message, UploadData uploadData, bool isError);
 
-        // Marks a service bundle still generating or uploading as failed when the agent disconnects.
+        // Marks a service bundle still uploading as pending (it resumes on reconnect) when the agent disconnects.
         void UpdateStateOnAgentDisconnect();
     }
 

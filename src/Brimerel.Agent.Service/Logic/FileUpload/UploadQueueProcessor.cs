@@ -762,7 +762,7 @@ namespace Brimerel.Agent.Service.Logic.FileUpload
             var totalQuota = quotaSearchSMResult.Result.totalQuota;
             var totalUsage = quotaSearchSMResult.Result.totalUsage;
             var totalUsage2 = totalUsage + length;
-            var percent = (double)(totalQuota - totalUsage) / (double)totalQuota * 100;
+            var percent = (double)(totalQuota - totalUsage) / totalQuota * 100;
 
             if (percent < 0)
             {
