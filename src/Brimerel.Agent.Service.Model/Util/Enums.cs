@@ -34,8 +34,8 @@ namespace Brimerel.Agent.Service.Model.Util
     }
 
     /// <summary>
-    /// The device platform of the agent: the value of <see cref="FeatureToggle.TfcPlatform"/> and the key of the Func&lt;TfcInstrumentPlatform, ...&gt;
-    /// factories of the web-internal managers.
+    /// The device platform of the agent: the value of <see cref="FeatureToggle.TfcPlatform"/> and the key of the
+    /// Func&lt;TfcInstrumentPlatform, ...&gt; factories of the web-internal managers.
     /// </summary>
     public enum TfcInstrumentPlatform
     {
