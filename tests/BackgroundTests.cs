@@ -24,6 +24,8 @@ namespace Brimerel.Agent.Service.Tests
                 agent.Start();
                 agent.Register(); // with Almanac off, the cloud takes no events
                 agent.WaitForOutput("Previously installed software detected. Number of changes detected: 3", TimeSpan.FromSeconds(30));
+                agent.SetRegistryValue(Software + @"BrimerelFisher\TraceFinder", "InstallDir", @"C:\TraceFinder"); // no version to compare with 4.1
+                Directory.CreateDirectory(Path.Combine(agent.Folder, "registry/LocalMachine/software/wow6432node/brimerelfisher/TraceFinder"));
                 agent.SetRegistryValue(Software + @"Brimerel\mzVault", "Version", "2.4"); // seen by the registry watcher
                 agent.SetRegistryValue(Software + @"Brimerel Scientific\Installed Version Info\Freestyle\1.8", "Install Date", "20261205");
                 agent.WaitForOutput("New installed software detected. Number of changes detected: 2", TimeSpan.FromSeconds(120));

@@ -45,7 +45,7 @@ namespace Brimerel.Agent.Service.Tests
 
                 Queue(agent, folder, false);
                 Seen(agent, "Queued 4 files for upload");
-                var list = string.Join("|", new[] { "one.txt", "two.txt", "empty.txt" }.Select(n => Path.Combine(loose, n)));
+                var list = string.Join("|", new[] { "one.txt", "gone.txt", "two.txt", "empty.txt" }.Select(n => Path.Combine(loose, n)));
                 Queue(agent, list, true);
                 Seen(agent, "Queued 2 files for upload: one.txt|two.txt");
                 agent.PostJson(Api + "sharefilestoservice/TKT-1001", Path.Combine(loose, "log.txt"));
@@ -105,17 +105,21 @@ namespace Brimerel.Agent.Service.Tests
                 }
                 Assert.Contains("has risky file", Text(agent.Post(Api + "sharefilestoservice", Path.Combine(folder, "run.bat")), HttpStatusCode.InternalServerError));
                 Assert.Contains("QueueFilesForUploadRequest is null", Text(agent.Post(Api + "queuefilesforupload"), HttpStatusCode.BadRequest));
+                Assert.Contains("Source folder does not exist", Text(agent.Post(Api + "queuefilesforupload", new { SourceFolderOrFile = folder + "-gone" }), HttpStatusCode.BadRequest));
 
                 Queue(agent, one, true);
                 Seen(agent, "uploaded at");
                 var storage = Path.Combine(agent.CloudFolder, "storage.json");
                 var text = File.ReadAllText(storage);
                 var json = JObject.Parse(text);
-                json["QuotaBytes"][(string)Assets(agent)[0]["Owner"]] = 1;
+                json["QuotaBytes"][(string)Assets(agent)[0]["Owner"]] = new FileInfo(one).Length; // all used, nothing left for another copy
                 File.WriteAllText(storage, json.ToString());
                 Queue(agent, one, true);
                 Seen(agent, "Insufficient cloud storage space for upload");
-                Assert.Contains("Your cloud account is full", agent.Output);
+                json["QuotaBytes"][(string)Assets(agent)[0]["Owner"]] = 1;
+                File.WriteAllText(storage, json.ToString());
+                Queue(agent, one, true);
+                Seen(agent, "Your cloud account is full");
 
                 File.WriteAllText(storage, text);
                 var uploads = Path.Combine(agent.CloudFolder, "storage", "uploads");
@@ -125,6 +129,8 @@ namespace Brimerel.Agent.Service.Tests
                 Seen(agent, "Unable to upload file 'one.txt' after 2 tries");
                 WaitForNoPending(agent);
                 Assert.Single(Assets(agent).Single(a => (string)a["Name"] == "one.txt")["Versions"]);
+                Thread.Sleep(500);
+                Assert.Single(System.Text.RegularExpressions.Regex.Matches(agent.Output, "uploaded at")); // not after the failure
             }
         }
 

@@ -77,14 +77,19 @@ namespace Brimerel.Agent.Service.Tests
                 const string acquisition = @"SOFTWARE\Wow6432Node\Finnigan\XCalibur\Acquisition";
                 agent.SetRegistryValue(acquisition, "Connected", "1", "int");
                 agent.SetRegistryValue(acquisition, "Queue", "Seq1", "string-array");
+                var releases = Path.Combine(agent.CloudFolder, "apps", "lsms", "instagent", "releases.txt");
+                Directory.CreateDirectory(Path.GetDirectoryName(releases));
+                File.WriteAllText(releases, ""); // no release published yet when the agent starts
                 agent.Start();
                 var status = agent.GetJson(General + "agentservicestatus");
                 Assert.Equal(2, (int)status["isBusy"]);
                 Assert.True((bool)status["isCloudConnectAllowed"]);
 
+                File.WriteAllText(releases, "3.2.0.0\n");
+                Assert.Equal("3.2.0.0", (string)agent.GetJson(General + "getServiceInfo")["gatewayApiVersion"]);
+                File.WriteAllText(releases, "");
                 var info = agent.GetJson(General + "getServiceInfo");
-                var released = File.ReadAllLines(Path.Combine(agent.CloudFolder, "apps", "lsms", "instagent", "releases.txt"))[0].Split(' ')[0];
-                Assert.Equal(new Version(released), new Version((string)info["gatewayApiVersion"]));
+                Assert.Equal("3.2.0.0", (string)info["gatewayApiVersion"]); // the last version the gateway gave
                 Assert.Equal((string)status["agentServiceVersion"], (string)info["agentServiceVersion"]);
 
                 // Unregistered: the settings are saved, Almanac off forces real-time chromatograms off, then the refusal.

@@ -124,6 +124,7 @@ namespace Brimerel.Agent.Service.Tests
                 Assert.Equal(1, (int)agent.PostJson(U + "updateServiceContactNumber", new { userName = B("user@example.com"), contactNumber = "+1 555 0199" }));
                 Assert.Equal("+1 555 0199", (string)agent.GetJson(U + "getUserContactNumber/" + B("user@example.com")));
                 Assert.Equal(2, agent.GetJson(U + "usersWithContactNumber").Count());
+                Assert.Equal(HttpStatusCode.BadRequest, agent.Post(U + "updateServiceContactNumber").StatusCode); // no body
 
                 Assert.Equal(1, (int)agent.PostJson(U + "updateServiceContactProvider", "user@example.com"));
                 Assert.Equal("user@example.com", (string)agent.GetJson(U + "getservicecontactuser"));

@@ -57,10 +57,11 @@ namespace Brimerel.Agent.Service.Tests
                 hub.Start(new LongPollingTransport()).Wait();
                 proxy.Invoke("StartNotify").Wait();
 
-                JToken Register(string user, string serial) => agent.PostJson(R + "registerInstrument",
-                    new { cloudUserName = AgentProcess.Base64(user), cloudInstName = "Orbitrap", msSerialNumber = serial, agentEnv = "Not_Set" });
+                JToken Register(string user, string serial, string env = "Not_Set") => agent.PostJson(R + "registerInstrument",
+                    new { cloudUserName = AgentProcess.Base64(user), cloudInstName = "Orbitrap", msSerialNumber = serial, agentEnv = env });
                 Assert.Equal("Invalid Email-id", (string)Register("Admin@Example.com", "SN12345")["error"]);
                 Assert.Equal("Serial Number is required", (string)Register("admin@example.com", " ")["error"]);
+                Assert.Equal("Unknown environment: Prd", (string)Register("admin@example.com", "SN12345", "Prd")["error"]);
                 Assert.Equal(HttpStatusCode.BadRequest, agent.Post(R + "registerInstrument", new { cloudUserName = AgentProcess.Base64("admin@example.com") }).StatusCode);
                 Assert.False(Summary(agent).HasValues);
 

@@ -90,7 +90,7 @@ namespace Brimerel.Agent.Service.AgentApi
             }
             catch (Exception e)
             {
-                Console.WriteLine("Could not start server: {0}", e.GetBaseException().Message);
+                ProgressNotifier.Instance.RaiseNotifyError("ServiceStartup", e.GetBaseException(), "Could not start server https://127.0.0.1:42828");
             }
         }
 
@@ -140,8 +140,8 @@ namespace Brimerel.Agent.Service.AgentApi
 
                 GlobalHost.DependencyResolver = resolver;
 
-                appBuilder.UseAutofacMiddleware(scope);
-                appBuilder.UseErrorPage();
+                map.UseAutofacMiddleware(scope);
+                map.UseErrorPage();
 
                 //This will create Signalr end points
                 //Infact signalr will callback 127.0.0.1/signalr/start

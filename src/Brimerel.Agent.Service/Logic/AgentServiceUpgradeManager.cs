@@ -161,7 +161,7 @@ namespace Brimerel.Agent.Service.Logic
 
                 var storedGatewayApiVersion = _localAgentDb.LocalAppStateDal.GetByKey("GatewayApiVersion").Value;
 
-                if (!string.IsNullOrWhiteSpace(storedGatewayApiVersion) && !storedGatewayApiVersion.Equals(result.GatewayApiVersion))
+                if (string.IsNullOrWhiteSpace(storedGatewayApiVersion) || !storedGatewayApiVersion.Equals(result.GatewayApiVersion))
                 {
                     _localAgentDb.LocalAppStateDal.Upsert(new AppStateItem { Key = "GatewayApiVersion", Value = result.GatewayApiVersion });
                     _localAgentDb.LocalAppStateDal.Upsert(new AppStateItem { Key = "GatewayApiReleaseDate", Value = result.GatewayApiReleaseDate.ToString() });

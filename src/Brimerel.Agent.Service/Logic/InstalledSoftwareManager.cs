@@ -224,7 +224,7 @@ namespace Brimerel.Agent.Service.Logic
                 var currentInstalledSoftware = installedPrograms.InstalledBrimerelPrograms;
 
                 // check if installed a TraceFinder 4.1 version -> set profile config change flag
-                RealTimeChroMonitor.Instance.IsTraceFinder4_1Installed = currentInstalledSoftware.FirstOrDefault(m => m.SoftwareName == "TraceFinder" && m.Version.Contains("4.1")) != null;
+                RealTimeChroMonitor.Instance.IsTraceFinder4_1Installed = currentInstalledSoftware.FirstOrDefault(m => m.SoftwareName == "TraceFinder" && m.Version?.Contains("4.1") == true) != null;
 
                 // check if installed a XCalibur software or XCalmcm and check the real physical version installed -> set XCalibur4_0OrOlder flag
                 var currentXcSw = currentInstalledSoftware.FirstOrDefault(m => m.SoftwareName == "Xcalibur");

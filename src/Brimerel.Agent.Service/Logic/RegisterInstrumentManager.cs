@@ -161,22 +161,29 @@ namespace Brimerel.Agent.Service.Logic
         public async void RemoteCommandDisconnectInstrumenEventHandler(object sender,
             DisconnectInstrumentEventArgs e)
         {
-            BaseResult<NullResult> unregisterInstResult = null;
-            var instToken = TokenConverter.InstrumentTokenToUnt();
-            var unregisterInstrumentRequest =
-                new UnregisterInstrumentRequestSM
-                {
-                    deviceId = instToken.DeviceId,
-                    instrumentToken = instToken.MasterToken,
-                    UserPrincipalId = e.principalId
-                };
-            await Task.Factory.StartNew(() =>
+            try
             {
-                unregisterInstResult = _gwClientFactory.UnregisterInstrument(unregisterInstrumentRequest);
-                PostUnRegisterTasks();
-                _deviceConnectClientProvider.Renew(true);
-                _progressNotifier.RaiseNotifyCloudUnRegister();
-            });
+                BaseResult<NullResult> unregisterInstResult = null;
+                var instToken = TokenConverter.InstrumentTokenToUnt();
+                var unregisterInstrumentRequest =
+                    new UnregisterInstrumentRequestSM
+                    {
+                        deviceId = instToken.DeviceId,
+                        instrumentToken = instToken.MasterToken,
+                        UserPrincipalId = e.principalId
+                    };
+                await Task.Factory.StartNew(() =>
+                {
+                    unregisterInstResult = _gwClientFactory.UnregisterInstrument(unregisterInstrumentRequest);
+                    PostUnRegisterTasks();
+                    _deviceConnectClientProvider.Renew(true);
+                    _progressNotifier.RaiseNotifyCloudUnRegister();
+                });
+            }
+            catch (Exception ex)
+            {
+                _progressNotifier.RaiseNotifyError("Acquisition", ex, null, $"{nameof(RemoteCommandDisconnectInstrumenEventHandler)}");
+            }
         }
 
         public LocalSimpleResult DoCloudConnectivityCheck()
@@ -259,7 +266,11 @@ namespace Brimerel.Agent.Service.Logic
             }
 
             _cloudConnectionManager.SetConnectAllowed(true);
-            SetAgentEnvironment(registerInstrumentRequestParams.agentEnv);
+            if (!SetAgentEnvironment(registerInstrumentRequestParams.agentEnv))
+            {
+                result.Error = "Unknown environment: " + registerInstrumentRequestParams.agentEnv;
+                return result;
+            }
             UpdateConfigurationSettings(registerInstrumentRequestParams.agentEnv);
             try
             {

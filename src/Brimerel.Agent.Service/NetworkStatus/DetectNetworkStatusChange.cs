@@ -11,6 +11,7 @@ namespace Brimerel.Agent.Service.NetworkStatus
     {
         internal const string NetworkStatusUpdater = "NetworkStatus";
         private static bool _isNetworkAvailable;
+        private static readonly object SignalLock = new object();
 
         public static NetworkStatusChangedHandler Handler;
 
@@ -123,13 +124,16 @@ namespace Brimerel.Agent.Service.NetworkStatus
 
         private static void SignalAvailabilityChange(object sender)
         {
-            var isAvailable = IsNetworkConnected();
-            if (isAvailable == _isNetworkAvailable)
-                return;
+            lock (SignalLock)
+            {
+                var isAvailable = IsNetworkConnected();
+                if (isAvailable == _isNetworkAvailable)
+                    return;
 
-            _isNetworkAvailable = isAvailable;
+                _isNetworkAvailable = isAvailable;
 
-            Handler?.Invoke(sender, new NetworkStatusChangedArgs(_isNetworkAvailable));
+                Handler?.Invoke(sender, new NetworkStatusChangedArgs(_isNetworkAvailable));
+            }
         }
     }
 }

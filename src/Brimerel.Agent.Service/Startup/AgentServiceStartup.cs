@@ -218,10 +218,17 @@ namespace Brimerel.Agent.Service.Startup
 
             Task.Factory.StartNew(() =>
             {
-                StartupHelper.RecordStartupShutdownEvent(AgentActivityType.Installed);
-                StartupHelper.RecordEulaAcceptance();
+                try
+                {
+                    StartupHelper.RecordStartupShutdownEvent(AgentActivityType.Installed);
+                    StartupHelper.RecordEulaAcceptance();
 
-                StartupHelper.HandleCloudConnectionStatus(ConnectionType.ConnectionToTFC, notifyCloudStatus);
+                    StartupHelper.HandleCloudConnectionStatus(ConnectionType.ConnectionToTFC, notifyCloudStatus);
+                }
+                catch (Exception ex)
+                {
+                    ProgressNotifier.Instance.RaiseNotifyError(ServiceStartupEventSource, ex, null, nameof(PostStartupInitAsync));
+                }
             }); 
         }
 

@@ -161,6 +161,7 @@ namespace Brimerel.Agent.Service.AgentApi.Controllers
         if (!sourceFolder.Exists)
         {
           ProgressNotifier.Instance.RaiseNotify("Agent", "Source folder does not exist.", ProgressNotifyColor.Red, null);
+          return BadRequest("AgentService queuefilesforupload : Source folder does not exist");
         }
 
         var files = sourceFolder.GetFiles();

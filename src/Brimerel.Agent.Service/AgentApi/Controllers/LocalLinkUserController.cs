@@ -380,7 +380,7 @@ namespace Brimerel.Agent.Service.AgentApi.Controllers
             catch (Exception ex)
             {
                 _progressNotifier.RaiseNotifyLogOnly(linkUserEventSource,
-                    "Failed to update contact number for user: " + userDetails.UserName + ex.Message);
+                    "Failed to update contact number for user: " + userDetails?.UserName + ex.Message);
                 return BadRequest(ex.Message);
             }
         }

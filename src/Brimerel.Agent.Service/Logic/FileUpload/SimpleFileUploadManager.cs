@@ -56,6 +56,13 @@ namespace Brimerel.Agent.Service.Logic.FileUpload
                     var addRequests = new System.Collections.Generic.List<AddLocalUploadRequest>();
                     foreach (var fileInfo in files)
                     {
+                        if (!fileInfo.Exists)
+                        {
+                            ProgressNotifier.Instance.RaiseNotify(AgentEventSource,
+                                "File \"" + fileInfo.Name + "\" does not exist and cannot be queued for Upload");
+                            continue;
+                        }
+
                         var result = GetMetadataForRawFile(fileInfo);
                         if (fileInfo.Length == 0)
                         {

@@ -157,7 +157,7 @@ namespace Brimerel.Agent.Service.Logic.FileUpload
 
                     uploadRequest = _uploadRequestDal.GetNextUploadFile();
 
-                    if (previousUploadRequest?.Id == uploadRequest?.Id)
+                    if (uploadRequest != null && previousUploadRequest?.Id == uploadRequest.Id)
                     {
                         var error = "Upload cancelled because previous Upload is failed.";
                         _progressNotifier.RaiseNotify(UploaderEventSource, error, ProgressNotifyColor.Red);
@@ -455,6 +455,11 @@ namespace Brimerel.Agent.Service.Logic.FileUpload
                             }
                         }
 
+                        if (result.ResultType != UploadResultType.Success)
+                        {
+                            continue; // the failure was reported above
+                        }
+
                         // upload complete.
                         // Stop Stopwatch
                         stopWatch.Stop();
@@ -649,7 +654,7 @@ namespace Brimerel.Agent.Service.Logic.FileUpload
             {
                 _uploadRequestDal.UpdateIsCompleted(oldestUploadRequest.Id, error, oldestUploadRequest.UploadData);
                 _serviceBundleHistoryManager.UpdateServiceBundleHistory(oldestUploadRequest.RequestedByPrincipalId,
-                    oldestUploadRequest.IsCompleted.ToString(), oldestUploadRequest.IsUploadSuccess, DateTime.UtcNow, oldestUploadRequest.UploadError,
+                    bool.TrueString, oldestUploadRequest.IsUploadSuccess, DateTime.UtcNow, error,
                     null, oldestUploadRequest.Metadata, oldestUploadRequest.UploadData, oldestUploadRequest.Id);
             }
 
@@ -779,6 +784,10 @@ namespace Brimerel.Agent.Service.Logic.FileUpload
                 _progressNotifier.RaiseNotify(UploaderEventSource,
                     "Your cloud account is almost full, contact System Administrator to get more storage.",
                     ProgressNotifyColor.Yellow);
+                if (totalUsage2 > totalQuota)
+                {
+                    return false;
+                }
             }
 
             return true;
